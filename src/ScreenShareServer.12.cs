@@ -1,0 +1,95 @@
+using System;
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Drawing.Imaging;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Reflection.Emit;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using FsFileTransferProtocol;
+using FsRdpLicensing;
+using ValraLor.WebGateway;
+using FsRdpBrowserRuntime;
+using FsRdpBrowserRuntime.Generated.Vector;
+using FsCSDMO;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Win32;
+
+static partial class ScreenShareServer
+{
+    /// <summary>
+    /// Handles one camera message from a gateway viewer; the first byte of data is skipped and the
+    /// rest is the frame payload.
+    /// </summary>
+    static async Task ProcessCameraPayloadAsync(GatewayViewerSession session, byte[] data)
+    {
+        int payloadBytes = data.Length - 1;
+        // Drops the frame silently when the payload is empty or over 200,000 bytes, permissions
+        // are missing, communication is inactive, or the camera rate limit is hit.
+        if (payloadBytes <= 0 || payloadBytes > 200_000 ||
+            (!session.ChatAllowed && !session.MicrophoneAllowed) ||
+            !IsGatewayCommunicationActive(session) ||
+            !CheckMediaRateLimit(session.ClientId, MediaKind.Camera, 8))
+            return;
+
+        long revision = 0;
+        Guid screenSharerId = Guid.Empty;
+        FSCommunicationDTO restored = null;
+        bool allowed;
+        var roomLock = rooms;
+        // Media state is read under the rooms lock so revision, sharer and activity stay
+        // consistent with camera membership.
+        lock (roomLock)
+        {
+            roomMediaStates.TryGetValue(session.RoomId, out var mediaState);
+            allowed = mediaState?.CameraActive.Contains(session.ClientId) == true;
+            if (allowed)
+            {
+                revision = mediaState.Revision;
+                if (mediaState.Mode == RoomMediaMode.ScreenShare)
+                    screenSharerId = mediaState.ScreenSharerId;
+                TouchMediaActivityLocked(session.RoomId, session.ClientId, MediaKind.Camera);
+            }
+            else if (mediaState != null)
+            {
+                // A sender not in CameraActive may be reactivated, subject to the licensed
+                // per-room participant cap.
+                restored = TryReactivateCameraSenderLocked(session.RoomId, mediaState, session.ClientId,
+                    licenseManager?.GetDecision().License?.MaxParticipantsPerRoom);
+            }
+        }
+        // A reactivation is announced to the whole room instead of forwarding this frame; the
+        // frame itself is dropped.
+        if (restored != null)
+        {
+            var bytes = Encoding.UTF8.GetBytes(restored.JsonSerialize());
+            // The JSON message is sent with its byte length as a native-endian int prefix.
+            await BroadcastToRoomAsync(session.RoomId, Guid.Empty, BitConverter.GetBytes(bytes.Length), bytes);
+            return;
+        }
+        if (!allowed)
+            return;
+
+        var frame = MediaV2Protocol.CreateFrame(MediaKind.Camera, session.ClientId, revision,
+            ++session.CameraSequence, data.AsSpan(1));
+        await BroadcastMediaFrameToRoomAsync(session.RoomId, session.ClientId, frame, screenSharerId);
+    }
+}
