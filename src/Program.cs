@@ -1,5 +1,5 @@
 using ValraLor;
-using AlreDexLicensing;
+using FsRdpLicensing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using System.Net;

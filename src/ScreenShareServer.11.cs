@@ -218,7 +218,7 @@ internal static partial class ScreenShareServer
                         $"Join refused: {connection.ComputerName} is locked out after too many invalid room join attempts");
                     await SendHandshakeResponseAsync(stream, "CLIENT_LOCKED",
                         "Too many unsuccessful room join attempts. Please try again later.",
-                        activeDecision, connection: connection,
+                        activeDecision, clientInfo: connection,
                         retryAfterSeconds: lockout.RetryAfterSeconds);
                     return;
                 }
@@ -244,7 +244,7 @@ internal static partial class ScreenShareServer
                         ? "Too many unsuccessful room join attempts. Please try again later."
                         : "The room does not exist or is currently unavailable.",
                     activeDecision,
-                    connection: connection,
+                    clientInfo: connection,
                     retryAfterSeconds: roomNameFailure.RetryAfterSeconds);
                 return;
             }
@@ -760,7 +760,7 @@ internal static partial class ScreenShareServer
                 // A kick-ban retry time takes priority over the lockout time. The expiry field
                 // carries the next free slot only for ROOM_SLOT_RESERVED.
                 await SendHandshakeResponseAsync(stream, failureCode, failureReason, activeDecision,
-                    expiresAtUtc: nextSlotAvailableAtUtc, connection: connection,
+                    roomSlotAvailableAtUtc: nextSlotAvailableAtUtc, clientInfo: connection,
                     retryAfterSeconds: kickBanRetryAfterSec ?? lockoutDecision.RetryAfterSeconds);
                 // A failed admission ends as an explicit disconnect.
                 connection.ExplicitDisconnectRequested = true;

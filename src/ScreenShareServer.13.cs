@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using FsCSDMO;
-using AlreDexLicensing;
+using FsRdpLicensing;
 using ValraLor;
 using ValraLor.WebGateway;
 using Microsoft.AspNetCore.Connections;
@@ -66,7 +66,7 @@ internal static partial class ScreenShareServer
 
             if (data[0] == 5)
             {
-                await HandleGatewayCameraFrameAsync(session, data);
+                await ProcessCameraPayloadAsync(session, data);
                 return;
             }
 

@@ -12,7 +12,7 @@ internal static partial class ScreenShareServer
     public static async Task HandleBinaryMessage(byte[] data, ClientConnection senderInfo)
     {
         MediaFrameHeader header = default;
-        if (!MediaV2Protocol.TryParseHeader(data, ref header))
+        if (!MediaV2Protocol.TryParseHeader(data, out header))
         {
             LogMediaGateRejection(senderInfo, "malformed Media-V2 header");
             return;

@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using ValraLor;
-using AlreDexLicensing;
+using FsRdpLicensing;
 using ValraLor.WebGateway;
 using Newtonsoft.Json;
 
@@ -200,7 +200,7 @@ internal static partial class ScreenShareServer
             certificateBundle = LoadTlsCertificates(
                 settings.CertificatePath,
                 settings.CertificatePassword,
-                requireLeafPrivateKey: true);
+                persistPrivateKey: true);
             cert = SelectServerCertificate(certificateBundle);
             string? certificateProblem = LicenseCertificateValidator.Validate(
                 cert,
@@ -225,7 +225,7 @@ internal static partial class ScreenShareServer
                 webGatewayCertificateBundle = LoadTlsCertificates(
                     settings.WebGatewayCertificatePath,
                     settings.WebGatewayCertificatePassword,
-                    requireLeafPrivateKey: true);
+                    persistPrivateKey: true);
                 webGatewayCert = SelectServerCertificate(webGatewayCertificateBundle);
                 Console.WriteLine(
                     $"Web gateway TLS certificate loaded: {webGatewayCert.Subject}, " +

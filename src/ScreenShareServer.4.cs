@@ -16,39 +16,13 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using FsCSDMO;
-using AlreDexLicensing;
+using FsRdpLicensing;
 using ValraLor;
 using Newtonsoft.Json;
 using Timer = System.Threading.Timer;
 
 internal static partial class ScreenShareServer
 {
-    /// <summary>
-    /// Sends the same frame to every room member except the sender. A room that no longer exists is
-    /// skipped silently.
-    /// </summary>
-    private static async Task BroadcastDataToRoomAsync(ClientConnection senderInfo, byte[] lengthBytes, byte[] data)
-    {
-        List<ClientConnection> roomClients;
-        lock (rooms)
-        {
-            if (!rooms.TryGetValue(senderInfo.RoomId, out roomClients))
-                return;
-        }
-
-        // The member list is copied under the room lock and the sends run outside it, so slow
-        // sockets never hold the lock.
-        List<ClientConnection> otherClients;
-        lock (roomClients)
-        {
-            otherClients = roomClients.Where(c => c.ClientId != senderInfo.ClientId).ToList();
-        }
-
-        // Parallel sends with a bounded timeout: a single slow client must not
-        // delay the delivery to all other participants.
-        await Task.WhenAll(otherClients.Select(c => SendMessageToSeparateClientAsync(roomClients, c, lengthBytes, data)));
-    }
-
     /// <summary>
     /// Closes the room at expiresAtUtc, unless roomCancellation is cancelled first or the room has
     /// been given a newer token in roomCancellationTokens.

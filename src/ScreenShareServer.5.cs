@@ -32,10 +32,9 @@ using Microsoft.Extensions.Logging;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Hosting.WindowsServices;
-using AlreDexLicensing;
+using FsRdpLicensing;
 using ValraLor;
 using ValraLor.WebGateway;
-using ValraLor.WebGateway.WebRtc;
 using QRCoder;
 
 internal static partial class ScreenShareServer
@@ -290,7 +289,7 @@ internal static partial class ScreenShareServer
             {
                 remoteAddress = remoteAddress.MapToIPv4();
             }
-            await HandleGatewaySocketAsync(
+            await HandleGatewaySessionAsync(
                 socket,
                 remoteAddress,
                 context.Request.Headers.UserAgent.ToString(),
@@ -624,7 +623,7 @@ internal static partial class ScreenShareServer
             byte[] message = messageBuffer.ToArray();
             // The buffer is reset so the next message starts empty.
             messageBuffer.SetLength(0);
-            await HandleGatewayIncomingAsync(session, message, result.MessageType);
+            await HandleGatewayCommunicationAsync(session, result.MessageType, message);
         }
     }
 
@@ -687,7 +686,7 @@ internal static partial class ScreenShareServer
         // The viewer's own state goes first. The room-wide state follows last so every member sees
         // the new viewer count.
         await SendGatewaySessionStateAsync(session);
-        await SendGatewayRosterAsync(session);
+        await SeedJoinerAndBroadcastPresenceAsync(session);
         await SendGatewayCommunicationStateAsync(session, null, false);
         await SendBroadcastStateToRoomAsync(roomId);
 

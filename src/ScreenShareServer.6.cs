@@ -90,6 +90,24 @@ internal static partial class ScreenShareServer
     }
 
     /// <summary>
+    /// Tells the room that no screen picture follows once a web viewer's share is gone: the room's
+    /// current MEDIA_STATE, or null while a screen share is still running.
+    /// </summary>
+    private static byte[]? BuildScreenKeyFrameNotRestoredMessage(string roomId)
+    {
+        int? maxActiveCameras = licenseManager?.GetDecision().License?.MaxParticipantsPerRoom;
+        FSCommunicationDTO message;
+        lock (rooms)
+        {
+            RoomMediaState state = GetOrCreateRoomMediaStateLocked(roomId);
+            if (state.Mode == RoomMediaMode.ScreenShare)
+                return null;
+            message = BuildMediaStateMessage(roomId, state, maxActiveCameras);
+        }
+        return Encoding.UTF8.GetBytes(message.JsonSerialize());
+    }
+
+    /// <summary>
     /// Sessions without chat rights are held to 16384 bytes per control message. Chat-enabled
     /// sessions get the larger granted limit.
     /// </summary>
@@ -97,199 +115,6 @@ internal static partial class ScreenShareServer
         session is not null && session.ChatAllowed
             ? MaxGatewayGrantedControlMessageBytes
             : 16384;
-
-    private static async Task HandleGatewayIncomingAsync(GatewayViewerSession session, byte[] data, WebSocketMessageType messageType)
-    {
-        try
-        {
-            if (messageType == WebSocketMessageType.Text)
-            {
-                // Chat rights are checked before parsing, so text from viewers without chat is
-                // discarded unread.
-                if (!session.ChatAllowed)
-                    return;
-                var dto = FSCommunicationDTO.JsonDeserialize(Encoding.UTF8.GetString(data));
-                // Identity fields are overwritten from the session, so a browser cannot post as
-                // another client, name or owner.
-                dto.RoomId = session.RoomId;
-                dto.ClientId = session.ClientId;
-                dto.DisplayName = session.DisplayName;
-                dto.ComputerName = session.DisplayName;
-                dto.GatewayUserName = session.UserName;
-                dto.GatewayChatUserId = session.ChatUserId;
-                dto.GatewayAvatarColor = session.AvatarColorHex;
-                dto.GatewayClientKind = session.ClientKind;
-                dto.IsRoomOwner = session.IsRoomOwner;
-                dto.IsBroadcastViewer = false;
-                dto.IsWebViewer = true;
-                // This runs after stamping but before any action. A lapsed grant or a demo room
-                // drops the message entirely.
-                if (!IsGatewayCommunicationActive(session) || session.IsDemoRoom)
-                    return;
-
-                if (dto.MainAction == ActionsForMainThread.MainActions.ToggleMicrophone)
-                {
-                    SetAudioLoadProfile(session.RoomId, session.ClientId, dto.AudioLoadProfile);
-                    session.MicrophoneOn = dto.IsCheckedAction;
-                    // MicrophoneOn keeps the viewer's request. The echoed state is live only while
-                    // the microphone right is also held.
-                    dto.IsCheckedAction = session.MicrophoneAllowed && session.MicrophoneOn;
-                }
-                else if (dto.Action == WebGatewayActions.SpeakerState)
-                {
-                    // The speaker state before this message is captured so the error below fires
-                    // only when the speaker goes from on to off.
-                    bool requestedSpeaker = session.SpeakerOn;
-                    if (dto.ModerationTargetClientId.HasValue)
-                    {
-                        // Moderating another client requires the room owner, a moderation session
-                        // id and a nonce that is consumed here. A reused or unknown nonce fails,
-                        // and the sender is asked to show the notice.
-                        if (!session.IsRoomOwner ||
-                            string.IsNullOrWhiteSpace(dto.ModerationSessionId) ||
-                            !roomAudioModeration.TryConsumeActionNonce(dto.ModerationSessionId, dto.ModerationNonce, dto.ModerationAction, out _, out _))
-                        {
-                            await SendGatewayActionAsync(session.Socket, WebGatewayActions.SpeakerColdNoticeRequired);
-                            return;
-                        }
-
-                        if (dto.ModerationAction == RoomAudioModerationActions.DisableSpeaker)
-                            session.SpeakerOn = false;
-                        else if (dto.ModerationAction == RoomAudioModerationActions.EnableSpeaker)
-                            session.SpeakerOn = true;
-                        else
-                            return;
-
-                        roomAudioModeration.SetSpeakerMuted(
-                            session.RoomId,
-                            dto.ModerationTargetClientId.Value,
-                            dto.ModerationAction == RoomAudioModerationActions.DisableSpeaker);
-                        await BroadcastSpeakerModerationNoticeAsync(
-                            session.RoomId,
-                            dto.ModerationTargetClientId.Value,
-                            session.ClientId,
-                            session.DisplayName,
-                            session.Socket.State == WebSocketState.Open);
-                        // The relayed message is rewritten to describe the target client, and the
-                        // moderation fields are cleared so the nonce is not passed to the room.
-                        dto.RoomId = session.RoomId;
-                        dto.ClientId = dto.ModerationTargetClientId.Value;
-                        dto.IsCheckedAction = session.SpeakerOn;
-                        dto.ModerationTargetClientId = null;
-                        dto.ModerationSessionId = null;
-                        dto.ModerationAction = null;
-                        dto.ModerationNonce = null;
-                    }
-                    else
-                    {
-                        session.SpeakerOn = dto.IsCheckedAction;
-                        // The reported speaker state needs an open socket and the speaker right,
-                        // not only the viewer's request.
-                        dto.IsCheckedAction = session.Socket.State == WebSocketState.Open && session.SpeakerAllowed && session.SpeakerOn;
-                    }
-                    var speakerMessage = Encoding.UTF8.GetBytes(dto.JsonSerialize());
-                    await BroadcastToRoomAsync(session.RoomId, session.ClientId, BitConverter.GetBytes(speakerMessage.Length), speakerMessage);
-                    if (requestedSpeaker && !session.SpeakerOn)
-                        await SendGatewayErrorAsync(session.Socket, WebSocketErrors.WebSpeakerDisabled);
-                    return;
-                }
-                else if (dto.MainAction == ActionsForMainThread.MainActions.StopSharingFiles)
-                {
-                    await CancelGatewayFileUploadAsync(session);
-                }
-                else if (dto.MainAction == ActionsForMainThread.MainActions.TransferImage)
-                {
-                    bool rejectedBeforePayload;
-                    // Image messages take a separate path: they are published with their payload
-                    // and never reach the generic broadcast below. A rejected or empty payload
-                    // drops the message.
-                    var imageData = await ReadGatewayImagePayloadAsync(session, dto, out rejectedBeforePayload);
-                    if (rejectedBeforePayload || imageData is not { Length: > 0 })
-                        return;
-                    publishTranscription(session, Encoding.UTF8.GetBytes(dto.JsonSerialize()), imageData);
-                    return;
-                }
-
-                var message = Encoding.UTF8.GetBytes(dto.JsonSerialize());
-                publishTranscription(session, message);
-                await BroadcastToRoomAsync(session.RoomId, session.ClientId, BitConverter.GetBytes(message.Length), message);
-                return;
-            }
-
-            // The first byte of a binary message is the stream id. Empty or unknown ids are
-            // ignored.
-            if (data.Length == 0 || messageType != WebSocketMessageType.Binary)
-                return;
-            switch (data[0])
-            {
-                case 1: await HandleGatewayCameraFrameAsync(session, data); break;
-                case 2: await HandleGatewayAudioAsync(session, data); break;
-                case 4: await HandleGatewayScreenFrameAsync(session, data); break;
-                case 8:
-                case 9:
-                case 10:
-                case 11: await HandleGatewayFileUploadAsync(session, data); break;
-            }
-        }
-        catch (Exception ex)
-        {
-            // Handling failures are logged and swallowed, so a malformed packet is dropped instead
-            // of propagating to the caller.
-            Console.Error.WriteLine($"Web gateway packet was rejected: {ex.GetType().Name}: {ex.Message}");
-        }
-    }
-
-    private static async Task HandleGatewayCameraFrameAsync(GatewayViewerSession session, byte[] data)
-    {
-        if ((!session.ChatAllowed && !session.MicrophoneAllowed) || session.IsDemoRoom || !IsGatewayCommunicationActive(session))
-            return;
-
-        bool allowed;
-        var now = DateTimeOffset.UtcNow;
-        var camera = session.Camera;
-        lock (camera)
-        {
-            // The camera uses a fixed one-second window. The window restarts once a full second
-            // has passed since it opened.
-            if (now - camera.WindowStartedUtc >= TimeSpan.FromSeconds(1))
-            {
-                camera.WindowStartedUtc = now;
-                camera.WindowBytes = 0;
-            }
-            // The check and the byte count update happen under the same lock, so concurrent frames
-            // cannot both fit into the last of the budget. A frame that would exceed the limit is
-            // dropped whole, and its leading stream byte counts toward the limit.
-            allowed = session.MicrophoneOn
-                && session.CameraAllowed
-                && session.CaptureCamera
-                && !roomAudioModeration.IsMicrophoneMuted(session.RoomId, session.ClientId)
-                && session.WindowOpen
-                && !session.CommunicationSuspended
-                && camera.WindowBytes + data.Length <= MaxWebViewerCameraBytesPerSecond;
-            if (allowed)
-            {
-                camera.WindowBytes += data.Length;
-            }
-        }
-        if (!allowed)
-            return;
-
-        // The camera packet is relayed unchanged, including its stream id byte.
-        await BroadcastToRoomAsync(session.RoomId, session.ClientId, BitConverter.GetBytes(data.Length), data);
-    }
-
-    private static Task HandleGatewayAudioAsync(GatewayViewerSession session, byte[] data)
-    {
-        if (!session.MicrophoneAllowed ||
-            !session.MicrophoneOn ||
-            !IsGatewayCommunicationActive(session) ||
-            roomAudioModeration.IsMicrophoneMuted(session.RoomId, session.ClientId))
-        {
-            return Task.CompletedTask;
-        }
-
-        return ForwardAudioToGatewayAsync(session.RoomId, session.ClientId, data);
-    }
 
     private static async Task HandleGatewayScreenFrameAsync(GatewayViewerSession session, byte[] data)
     {
@@ -367,7 +192,7 @@ internal static partial class ScreenShareServer
                 // Because of short-circuit evaluation, the rate limiter is consumed only by starts
                 // that pass the name and size checks.
                 if (fileName == null || totalSize <= 0 || totalSize > MaxGatewayFileUploadBytes ||
-                    !session.FileStartRateLimiter.TryConsume())
+                    !session.FileStartRateLimiter.TryConsume(1))
                 {
                     FileLogger.LogEvent(session.RemoteAddress, $"[WEBFILE] {session.DisplayName} ({session.RoomId}): start rejected - fileName={fileName ?? "(invalid)"}, size={totalSize}");
                     return;
@@ -613,36 +438,6 @@ internal static partial class ScreenShareServer
             }
         }
         catch { }
-    }
-
-    private static Task ForwardBroadcastToGatewayAsync(string roomId, byte[] data)
-    {
-        // The first byte of the broadcast is a type byte and the rest is JSON. Web viewer
-        // announcements are not echoed back to browsers, and unparsable payloads are dropped
-        // silently.
-        if (data.Length <= 1 || gatewayRegistry.CountInRoom(roomId) == 0)
-            return Task.CompletedTask;
-
-        try
-        {
-            var dto = FSCommunicationDTO.JsonDeserialize(Encoding.UTF8.GetString(data, 1, data.Length - 1));
-            if (!IsWebViewerAnnouncement(dto))
-                return gatewayRegistry.BroadcastAsync(roomId, data, WebSocketMessageType.Text, false);
-        }
-        catch
-        {
-        }
-
-        return Task.CompletedTask;
-    }
-
-    private static Task ForwardFileTransferToGatewayAsync(string roomId, byte[] data, bool webViewersAllowed)
-    {
-        if (!webViewersAllowed)
-            return DisconnectAllGatewayViewersAsync(roomId, "The room owner disabled web viewers.");
-        if (data.Length < 5 || gatewayRegistry.CountInRoom(roomId) == 0)
-            gatewayRegistry.CompleteIncomingFileTransferFrame();
-        return Task.CompletedTask;
     }
 
     private static void SweepExpiredGatewayImageTransfers()

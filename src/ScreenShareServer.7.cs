@@ -6,14 +6,11 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
-using static AlreDexInstaller.ServiceValidationGuard;
 using FsCSDMO;
-using AlreDexLicensing;
-using static FsCSDMO.FSProtocolGateway;
+using FsRdpLicensing;
 using ValraLor;
 using ValraLor.Transcription;
 using ValraLor.WebGateway;
-using ValraLor.Translation;
 
 static partial class ScreenShareServer
 {
@@ -57,7 +54,6 @@ static partial class ScreenShareServer
     static readonly Dictionary<string, RoomMediaActivityTracker> mediaActivityTrackers =
         new(StringComparer.OrdinalIgnoreCase);
     static readonly ConcurrentDictionary<string, RoomMediaState> roomMediaStates = new(StringComparer.OrdinalIgnoreCase);
-    static readonly TimeSpan MediaSendLoopIdleDelay = TimeSpan.FromMilliseconds(5);
     static readonly ConcurrentDictionary<(Guid ClientId, MediaKind MediaKind), MediaRateState> mediaRateStates = new();
     static readonly ConcurrentDictionary<Guid, long> lastMediaGateRejectLogTicks = new();
 
@@ -160,7 +156,7 @@ static partial class ScreenShareServer
     /// Ten invalid room IDs from one gateway client, or from one IP, trigger a 60-minute lockout
     /// for that client or IP.
     /// </summary>
-    static readonly AlreDexLicensing.LicenseSecurityPolicy GatewayInvalidRoomIdLockoutPolicy =
+    static readonly FsRdpLicensing.LicenseSecurityPolicy GatewayInvalidRoomIdLockoutPolicy =
         new()
         {
             MaxInvalidRoomIdAttemptsPerClient = 10,
@@ -507,6 +503,7 @@ static partial class ScreenShareServer
         public required long TotalSize { get; init; }
         public required MemoryStream Buffer { get; init; }
         public required DateTime StartedAtUtc { get; init; }
+        public DateTime LastActivityUtc { get; set; }
     }
 
     sealed class PendingWebOwnerRoomClose

@@ -11,8 +11,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using FsCSDMO;
-using FsChatTranslation;
-using FsRdpObservability;
 using ValraLor;
 using Newtonsoft.Json;
 
@@ -779,7 +777,7 @@ internal static partial class ScreenShareServer
 
             if (data.Length > 0 && data[0] == 5)
             {
-                await HandleMediaV2FrameAsync(senderInfo, data);
+                await HandleBinaryMessage(data, senderInfo);
                 return;
             }
 

@@ -217,7 +217,8 @@ internal static partial class ScreenShareServer
                         FileName = start.FileName,
                         TotalSize = start.TotalSize,
                         Buffer = new MemoryStream(checked((int)start.TotalSize)),
-                        StartedAtUtc = DateTime.UtcNow
+                        StartedAtUtc = DateTime.UtcNow,
+                        LastActivityUtc = DateTime.UtcNow
                     };
                     gatewayImageTransfers[key] = state;
                     gatewayImageBytesReserved += start.TotalSize;
@@ -251,6 +252,7 @@ internal static partial class ScreenShareServer
                     }
 
                     chunkState.Buffer.Write(chunk, 0, chunk.Length);
+                    chunkState.LastActivityUtc = DateTime.UtcNow;
                 }
 
                 return;

@@ -19,6 +19,8 @@ internal static partial class ScreenShareServer
         WebSocket socket,
         System.Net.IPAddress? remoteAddress,
         string? userAgent,
+        string termsUrl,
+        string termsUrlEnglish,
         CancellationToken stoppingToken)
     {
         // The JOIN message must fit in one 4096-byte receive; only the first frame is parsed, so a
@@ -376,8 +378,8 @@ internal static partial class ScreenShareServer
             // The state, roster and communication state go to the new viewer before the room is
             // told about the join.
             await SendGatewaySessionStateAsync(gatewaySession);
-            await SendGatewayRosterAsync(gatewaySession);
-            await SendGatewayCommunicationStateAsync(gatewaySession);
+            await SeedJoinerAndBroadcastPresenceAsync(gatewaySession);
+            await SendGatewayCommunicationStateAsync(gatewaySession, null);
             await AnnounceGatewayJoinAsync(gatewaySession);
             await ReceiveGatewayMessagesAsync(gatewaySession, stoppingToken);
         }

@@ -8,7 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using FsCSDMO;
-using AlreDexLicensing;
+using FsRdpLicensing;
 using ValraLor;
 using ValraLor.WebGateway;
 
@@ -178,7 +178,7 @@ private static async Task KickParticipantAsync(string roomId,
         {
             // Gateway forwarding happens even when the room has no native recipients or is unknown
             // here.
-            await ForwardBroadcastToGatewayAsync(roomId, data);
+            await ForwardToGatewayAsync(roomId, data);
         }
 
         try
@@ -591,7 +591,7 @@ private static async Task KickParticipantAsync(string roomId,
         {
             // Fire-and-forget: clean-up of a dropped client does not hinge
             // on announcing the state change successfully.
-            _ = BroadcastMediaStateAsync(roomId);
+            _ = SendVideoCodecStateToRoomAsync(roomId);
         }
 
         supporterSessionRegistry.Release(clientInfo.SupporterId,
@@ -807,7 +807,7 @@ private static void DisableReservedRoomReopenLocked(string roomId)
         if (webGatewayEnabled)
         {
             // The closing message reaches gated viewers before their session ends.
-            await ForwardBroadcastToGatewayAsync(roomId, data);
+            await ForwardToGatewayAsync(roomId, data);
         }
 
         await Task.WhenAll(clients.Select(async clientInfo =>

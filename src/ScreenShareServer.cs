@@ -122,55 +122,7 @@ internal static partial class ScreenShareServer
     private const string BroadcastViewerDisplayName = "Broadcast viewer";
     private static long gatewayImageBytesReserved;
     private static int gatewayImageTransfersReserved;
-    private static readonly string[] RetainedLogPatterns =
-    {
-        DebugLogging.LogFilePattern,
-        FileLogger.LogFilePattern,
-        RoomEventLogger.LogFilePattern,
-        SpectatorAdmissionLogger.LogFilePattern,
-        "session_*.log",
-        "http_*.log"
-    };
-    private static readonly TimeSpan LogRetentionSweepInterval = TimeSpan.FromHours(24);
-    private static readonly TimeSpan MediaActivitySweepInterval = TimeSpan.FromSeconds(5);
-    /// <summary>
-    /// This is a plain Dictionary, so every access must happen under a lock.
-    /// </summary>
-    private static readonly Dictionary<string, RoomMediaActivityTracker> mediaActivityTrackers = new();
     private static readonly TimeSpan MediaSendLoopIdleDelay = TimeSpan.FromMilliseconds(1);
-
-    // Per-client media counters.
-    // Key: client ID + media kind; value: frame count in the current one-second window.
-    private static readonly ConcurrentDictionary<(Guid ClientId, MediaKind Kind), MediaRateState> mediaRateStates = new();
-
-    /// <summary>
-    /// Holds the ticks of the last logged rejection per sender, for LogMediaGateRejection's
-    /// one-second throttle.
-    /// </summary>
-    private static readonly ConcurrentDictionary<Guid, long> lastMediaGateRejectLogTicks = new();
-    private static readonly Dictionary<string, long> roomKeyFrameRequestTicks = new();
-
-    // Last time a supporter was seen per supporter/installation key.
-    private static readonly Dictionary<string, DateTimeOffset> ownerLastSeenUtc = new();
-
-    /// <summary>
-    /// Room ids are compared case-insensitively. This dictionary is also the lock object for room
-    /// and ownership state.
-    /// </summary>
-    private static readonly ConcurrentDictionary<string, List<ClientConnection>> rooms = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly ConcurrentDictionary<string, Guid> roomRemoteControllers = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly ConcurrentDictionary<string, CancellationTokenSource> roomCancellationTokens = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly GatewayRoomRegistry gatewayRegistry = new();
-    private static readonly ConcurrentDictionary<string, DateTimeOffset> roomExpirations = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly ConcurrentDictionary<string, byte> expiredRooms = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly ConcurrentDictionary<string, RoomOwnership> roomOwnerships = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly ConcurrentDictionary<string, bool> roomAutoAllowCommunication = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly ConcurrentDictionary<string, RoomIdReservation> reservedRoomIds = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly ConcurrentDictionary<string, RoomMediaState> roomMediaStates = new(StringComparer.OrdinalIgnoreCase);
-
-    private static ServerLicenseManager licenseManager;
-    private static RoomSlotReservationStore roomSlotReservationStore;
-    private static SupporterRoomNameReservationStore supporterRoomNameReservationStore;
 
     private static async Task RunLogRetentionSweepAsync(string logDirectory, int retentionDays, CancellationToken stoppingToken)
     {
@@ -260,7 +212,7 @@ internal static partial class ScreenShareServer
             await Task.Delay(MediaActivitySweepInterval, stoppingToken);
             try
             {
-                await SweepStaleMediaSendersAsync();
+                await BroadcastRoomMediaStateTickAsync();
             }
             catch (Exception ex)
             {
@@ -323,7 +275,7 @@ internal static partial class ScreenShareServer
         // clients only.
         if (webGatewayEnabled && onlyReceiverId == Guid.Empty)
         {
-            await ForwardBroadcastToGatewayAsync(roomId, payload);
+            await ForwardToGatewayAsync(roomId, payload);
         }
 
         List<ClientConnection> targets;

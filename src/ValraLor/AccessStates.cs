@@ -15,4 +15,6 @@ internal enum SupporterRestriction {
   Blocked = 1,
   Expired = 2,
   NotYetValid = 3,
+  NoKeyconfigured = 4,
+  Active = None,
 }

@@ -1,5 +1,5 @@
 using System.Net;
-using AlreDexLicensing;
+using FsRdpLicensing;
 
 namespace ValraLor
 {
@@ -199,5 +199,12 @@ namespace ValraLor
 
             return address.ToString();
         }
+
+        /// <summary>
+        /// Guid.Empty and a null or empty address are no identity, so they are never counted or
+        /// locked; the gateway passes Guid.Empty to check the address alone.
+        /// </summary>
+        private static bool IsEmptyKey<TKey>(TKey key) =>
+            key is null || (key is Guid id && id == Guid.Empty) || (key is string text && text.Length == 0);
     }
 }
