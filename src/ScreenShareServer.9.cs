@@ -69,9 +69,9 @@ internal static partial class ScreenShareServer
                         Buffer.BlockCopy(framePayload.ToArray(), 0, tagged, 1, framePayload.Length);
                         gatewayRegistry.BroadcastMedia(roomId, tagged, System.Net.WebSockets.WebSocketMessageType.Binary, mediaHeader.SenderId);
                     }
-                    else if (mediaHeader.Kind == FsCSDMO.MediaKind.Audio)
+                    else if (mediaHeader.Kind == FsCSDMO.MediaKind.Camera)
                     {
-                        // Audio frames are tagged 0x06 and prefixed with the sender's connection GUID.
+                        // Camera frames are tagged 0x06 (a camera tile) and prefixed with the sender's connection GUID.
                         byte[] idText = Encoding.UTF8.GetBytes(mediaHeader.SenderId.ToString());
                         // Layout: tag, 2-byte id length, id text, payload. The default Guid text
                         // is 36 characters, so a 500-byte payload gives 3+36+500 = 539 bytes.

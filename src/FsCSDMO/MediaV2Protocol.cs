@@ -8,7 +8,6 @@ namespace FsCSDMO;
 internal enum MediaKind : byte
 {
     Video = 1,
-    Audio = 2,
     ScreenShare = 3,
     /// <summary>Screen frames from a browser sharer; the same kind as ScreenShare.</summary>
     Screen = ScreenShare,
