@@ -743,6 +743,9 @@ internal static partial class ScreenShareServer
         await Task.WhenAll(broadcastViewers.Select(async viewer =>
         {
             await gatewayRegistry.SendAsync(viewer, payload, WebSocketMessageType.Text);
+            // Disconnect aborts the connection, so the notice gets a short time to flush first,
+            // as when a room closes.
+            await Task.Delay(250);
             gatewayRegistry.Disconnect(viewer);
         }));
     }

@@ -529,6 +529,9 @@ internal static partial class ScreenShareServer
         await Task.WhenAll(sessions.Select(async session =>
         {
             await gatewayRegistry.SendAsync(session, data, WebSocketMessageType.Text);
+            // Disconnect aborts the connection, so the notice gets a short time to flush first,
+            // as when a room closes.
+            await Task.Delay(250);
             gatewayRegistry.Disconnect(session, null);
         }));
     }

@@ -143,6 +143,9 @@ private static async Task KickParticipantAsync(string roomId,
         byte[] kickData = Encoding.UTF8.GetBytes(kickMessage.JsonSerialize());
         await gatewayRegistry.SendAsync(webTarget, kickData,
             System.Net.WebSockets.WebSocketMessageType.Text);
+        // Disconnect aborts the connection, so the notice gets a short time to flush first,
+        // as when a room closes.
+        await Task.Delay(250);
         gatewayRegistry.Disconnect(webTarget, null);
     }
 

@@ -28,10 +28,12 @@ internal sealed class NativeClient : IAsyncDisposable
         this.stream = stream;
     }
 
-    public static async Task<NativeClient> OpenAsync(int port, string sourceAddress = "127.0.0.1")
+    public static async Task<NativeClient> OpenAsync(int port, string sourceAddress = "127.0.0.1", bool plain = false)
     {
         var tcp = new TcpClient(new IPEndPoint(IPAddress.Parse(sourceAddress), 0));
         await tcp.ConnectAsync(IPAddress.Loopback, port);
+        if (plain)
+            return new NativeClient(tcp, tcp.GetStream());
         var ssl = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
         await ssl.AuthenticateAsClientAsync("localhost");
         return new NativeClient(tcp, ssl);
@@ -41,7 +43,7 @@ internal sealed class NativeClient : IAsyncDisposable
     public static async Task<(NativeClient Client, JObject Reply)> ConnectAsync(
         ServerHarness server, string computerName, object? extra = null, string sourceAddress = "127.0.0.1")
     {
-        var client = await OpenAsync(server.MainPort, sourceAddress);
+        var client = await OpenAsync(server.MainPort, sourceAddress, server.Plain);
         var message = JObject.FromObject(new
         {
             Action = "CONNECT",
@@ -171,7 +173,7 @@ internal sealed class NativeClient : IAsyncDisposable
     /// <summary>Opens the audio port and sends AUDIO_CONNECT with this client's READY data.</summary>
     public async Task<(NativeClient Audio, JObject Reply)> ConnectAudioAsync(ServerHarness server, string? token = null)
     {
-        var audio = await OpenAsync(server.AudioPort);
+        var audio = await OpenAsync(server.AudioPort, plain: server.Plain);
         await audio.SendJsonAsync(new
         {
             Action = nameof(FSCommunicationDTO.Actions.AUDIO_CONNECT),

@@ -24,6 +24,8 @@ internal sealed class ServerHarness : IAsyncDisposable
     public int MainPort { get; }
     public int AudioPort { get; }
     public int WebPort { get; }
+    /// <summary>Development mode: plain TCP and HTTP instead of TLS.</summary>
+    public bool Plain { get; private init; }
     public string Output { get { lock (output) return output.ToString(); } }
 
     private ServerHarness(Process process, string dataDirectory, int mainPort, int audioPort, int webPort)
@@ -124,7 +126,7 @@ internal sealed class ServerHarness : IAsyncDisposable
             foreach (var pair in environment)
                 env[pair.Key] = pair.Value;
         var process = Process.Start(CreateStartInfo(dataDirectory, env, []))!;
-        var harness = new ServerHarness(process, dataDirectory, mainPort, audioPort, webPort);
+        var harness = new ServerHarness(process, dataDirectory, mainPort, audioPort, webPort) { Plain = env.GetValueOrDefault("FSRDP_DEV_MODE") == "true" };
         process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (harness.output) harness.output.AppendLine(e.Data); };
         process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (harness.output) harness.output.AppendLine(e.Data); };
         process.BeginOutputReadLine();

@@ -203,4 +203,84 @@ public sealed class WebGatewayTests
         Assert.Equal(image, mirrored[^image.Length..]);
         Assert.Contains("picture.png", Encoding.UTF8.GetString(mirrored));
     }
+
+    private static readonly Dictionary<string, string> DevelopmentMode = new() { ["FSRDP_DEV_MODE"] = "true" };
+
+    [Fact]
+    public async Task WebOwnerBroadcastsToReceiveOnlyViewers()
+    {
+        await using var server = await ServerHarness.StartAsync(DevelopmentMode, webGateway: true);
+        var (webOwner, ownerState) = await JoinAsync(server, "Web owner");
+        await using var sw = webOwner;
+        Assert.True((bool)ownerState["IsRoomOwner"]!);
+        var (sharer, _) = await NativeClient.ConnectAsync(server, "Sharer");
+        await using var ss = sharer;
+
+        await webOwner.SendJsonAsync(new { Action = "WEB_BROADCAST_START" });
+        Assert.True((bool)(await sharer.ExpectAsync("BROADCAST_STATE"))["BroadcastActive"]!);
+        var (watcher, watcherState) = await JoinAsync(server, "ignored", new { Broadcast = true });
+        await using var sv = watcher;
+        Assert.True((bool)watcherState["IsBroadcastViewer"]!);
+
+        await sharer.SendJsonAsync(new { Action = "SCREEN_SHARE_REQUEST" });
+        JObject state = await sharer.ExpectAsync("MEDIA_STATE", m => (Guid?)m["CurrentSharerId"] == sharer.ClientId);
+        await sharer.SendJsonAsync(new { Action = "CHAT", ChatMessage = "not for watchers" });
+        await sharer.SendAsync(MediaV2Protocol.CreateFrame(MediaKind.ScreenShare, sharer.ClientId, (long)state["MediaRevision"]!, 1, new byte[] { 1 }));
+        await watcher.ExpectBinaryAsync(12);
+
+        await webOwner.SendJsonAsync(new { Action = "WEB_BROADCAST_STOP" });
+        await watcher.ExpectAsync("BROADCAST_ENDED", m => true);
+        Assert.True(await watcher.EndsAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
+    public async Task NativeOwnerRevokesKicksAndClosesForViewers()
+    {
+        var (server, owner) = await RoomWithWebViewersAsync();
+        await using var s = server; await using var so = owner;
+        var (first, _) = await JoinAsync(server, "First");
+        await owner.SendJsonAsync(new { Action = "KICK_PARTICIPANT", TargetClientId = first.ClientId });
+        await first.ExpectAsync("KICKED");
+        Assert.True(await first.EndsAsync(TimeSpan.FromSeconds(5)));
+        var (banned, bannedReply) = await JoinAsync(server, "First");
+        await banned.DisposeAsync();
+        Assert.StartsWith("You were removed from this room.", (string?)bannedReply["message"]);
+    }
+
+    [Fact]
+    public async Task RevokingWebViewersAndClosingTheRoomEndViewerSessions()
+    {
+        var server = await ServerHarness.StartAsync(webGateway: true);
+        await using var s = server;
+        var (owner, _) = await NativeClient.ConnectAsync(server, "Owner");
+        await owner.SendJsonAsync(new { Action = "WEB_VIEWERS_ALLOW" });
+        await Task.Delay(300);
+        var (viewer, _) = await JoinAsync(server, "Viewer", new { });
+        await owner.SendJsonAsync(new { Action = "WEB_VIEWERS_REVOKE" });
+        await viewer.ExpectAsync("WEB_VIEWERS_REVOKE");
+        Assert.True(await viewer.EndsAsync(TimeSpan.FromSeconds(5)));
+
+        await owner.SendJsonAsync(new { Action = "WEB_VIEWERS_ALLOW" });
+        await Task.Delay(300);
+        var (second, _) = await JoinAsync(server, "Second");
+        await owner.SendJsonAsync(new { Action = "BYEBYE" });
+        Assert.Equal("OwnerLeft", (string?)(await second.ExpectAsync("ROOM_CLOSED"))["RoomCloseReason"]);
+        Assert.True(await second.EndsAsync(TimeSpan.FromSeconds(5)));
+        await owner.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task WebOwnerOpensTheRoomInDevelopmentModeAndLeavingClosesIt()
+    {
+        await using var server = await ServerHarness.StartAsync(DevelopmentMode, webGateway: true);
+        var (webOwner, ownerState) = await JoinAsync(server, "Web owner");
+        Assert.True((bool)ownerState["IsRoomOwner"]!);
+        var (guest, guestState) = await JoinAsync(server, "Guest");
+        await using var sg = guest;
+        Assert.False((bool)guestState["IsRoomOwner"]!);
+
+        await webOwner.DisposeAsync();
+        JObject closed = await guest.ExpectAsync("ROOM_CLOSED");
+        Assert.Equal("The room was closed because its owner left.", (string?)closed["ChatMessage"]);
+    }
 }

@@ -15,8 +15,9 @@ internal sealed class WebViewer : IAsyncDisposable
 
     private WebViewer(ClientWebSocket socket) => this.socket = socket;
 
-    public static async Task<WebViewer> OpenAsync(ServerHarness server, bool plain = false)
+    public static async Task<WebViewer> OpenAsync(ServerHarness server)
     {
+        bool plain = server.Plain;
         var socket = new ClientWebSocket();
         socket.Options.RemoteCertificateValidationCallback = (_, _, _, _) => true;
         await socket.ConnectAsync(new Uri($"{(plain ? "ws" : "wss")}://127.0.0.1:{server.WebPort}/ws"), CancellationToken.None);
@@ -24,9 +25,9 @@ internal sealed class WebViewer : IAsyncDisposable
     }
 
     /// <summary>Sends JOIN and returns the first reply (WEB_SESSION_STATE on success, ERROR otherwise).</summary>
-    public static async Task<(WebViewer Viewer, JObject Reply)> JoinAsync(ServerHarness server, object join, bool plain = false)
+    public static async Task<(WebViewer Viewer, JObject Reply)> JoinAsync(ServerHarness server, object join)
     {
-        var viewer = await OpenAsync(server, plain);
+        var viewer = await OpenAsync(server);
         await viewer.SendJsonAsync(join);
         while (true)
         {
