@@ -26,6 +26,37 @@ public sealed class WebGatewayTests
     }
 
     [Fact]
+    public async Task ViewerPageAssetsVersionLegalAndQrCodeAreServed()
+    {
+        await using var server = await ServerHarness.StartAsync(new Dictionary<string, string>
+        {
+            ["FSRDP_TERMS_URL"] = "https://terms.example/tos",
+            ["FSRDP_IMPRINT_URL"] = "https://terms.example/imprint",
+        }, webGateway: true);
+        using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
+        {
+            BaseAddress = new Uri($"https://127.0.0.1:{server.WebPort}"),
+        };
+        string page = await http.GetStringAsync("/");
+        Assert.Contains("1.0.0.0", page);
+        Assert.DoesNotContain("__ALREDEX_VERSION__", page);
+        foreach (string asset in new[] { "/app.js", "/i18n.js", "/style.css", "/alredex.jpg", "/alredex-logo.png", "/favicon.ico", "/vendor/bootstrap-5.3.3/bootstrap.min.css", "/vendor/bootstrap-5.3.3/bootstrap.min.js" })
+            Assert.Equal(System.Net.HttpStatusCode.OK, (await http.GetAsync(asset)).StatusCode);
+        Assert.Equal("1.0.0.0", await http.GetStringAsync("/version"));
+
+        JObject legal = JObject.Parse(await http.GetStringAsync("/legal"));
+        Assert.Equal("https://terms.example/tos", (string?)legal["termsUrl"]);
+        Assert.Equal("https://terms.example/imprint", (string?)legal["imprintUrl"]);
+        Assert.Equal("", (string?)legal["privacyUrl"]);
+
+        string longRoom = new string('7', 40);
+        string qr = await http.GetStringAsync($"/qr?room={longRoom}&ui=de");
+        Assert.Contains("<svg", qr);
+        Assert.Equal(qr, await http.GetStringAsync($"/qr?room={longRoom[..32]}&ui=de"));
+        Assert.NotEqual(qr, await http.GetStringAsync($"/qr?room={longRoom[..32]}&ui=en"));
+    }
+
+    [Fact]
     public async Task ViewerJoinsAndWatchesTheRoom()
     {
         var (server, owner) = await RoomWithWebViewersAsync();
