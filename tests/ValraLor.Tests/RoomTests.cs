@@ -210,6 +210,18 @@ public sealed class RoomTests
         Assert.Equal("OwnerLeft", (string?)closed["RoomCloseReason"]);
     }
 
+    [Fact]
+    public async Task RoomClosesWhenTheDroppedOwnerDoesNotReturnWithinTheGrace()
+    {
+        await using var server = await ServerHarness.StartAsync();
+        var (owner, _) = await NativeClient.ConnectAsync(server, "Owner");
+        var (guest, _) = await NativeClient.ConnectAsync(server, "Guest");
+        await using var sg = guest;
+        await owner.DisposeAsync();
+        JObject closed = await guest.ExpectAsync("ROOM_CLOSED", timeout: TimeSpan.FromSeconds(90));
+        Assert.Equal("OwnerDisconnected", (string?)closed["RoomCloseReason"]);
+    }
+
     [Theory]
     [InlineData("LIST_RESERVED_ROOMS", "RESERVATION_ERROR")]
     [InlineData("RESERVE_ROOM_NAME", "RESERVATION_ERROR")]
