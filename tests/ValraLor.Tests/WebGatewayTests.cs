@@ -205,6 +205,8 @@ public sealed class WebGatewayTests
         await viewer.ExpectAsync("PARTICIPANT_AUDIO_STATE");
         await viewer.SendBinaryAsync([4, 5, 5, 5, 5]);
         Assert.True(await ownerAudio.NothingAsync(p => p[0] == 3, TimeSpan.FromMilliseconds(500)));
+        await viewer.SendJsonAsync(new { Action = "WEB_SELF_AUDIO_STATE", MicrophoneLive = false, SpeakerLive = true });
+        Assert.Equal(viewer.ClientId, (Guid)(await owner.ExpectAsync("SELF_AUDIO_STATE"))["TargetClientId"]!);
     }
 
     [Fact]
