@@ -127,7 +127,7 @@ internal static partial class ScreenShareServer
         {
             Console.WriteLine(
                 "Transcription: enabled but no API key is configured (Transcription.ApiKey or " +
-                "ALREDEX_TRANSCRIPTION_API_KEY) — staying disabled.");
+                "FSRDP_TRANSCRIPTION_API_KEY) — staying disabled.");
         }
         else if (transcriptionEnabled)
         {
