@@ -222,6 +222,28 @@ public sealed class RoomTests
         Assert.Equal("OwnerDisconnected", (string?)closed["RoomCloseReason"]);
     }
 
+    [Fact]
+    public async Task RoomThatReachesItsDurationEndsWithRoomExpired()
+    {
+        // The trial's duration is a day, so the room's own (private) expiry monitor runs
+        // in-process here with an expiry just ahead.
+        const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        object Field(string name) => typeof(ScreenShareServer).GetField(name, Private)!.GetValue(null)!;
+        var rooms = (System.Collections.Concurrent.ConcurrentDictionary<string, List<ClientConnection>>)Field("rooms");
+        var member = new ClientConnection { RoomId = "expiring", Stream = new MemoryStream(), Client = new System.Net.Sockets.TcpClient() };
+        using var cancellation = new CancellationTokenSource();
+        rooms["expiring"] = [member];
+        ((System.Collections.Concurrent.ConcurrentDictionary<string, CancellationTokenSource>)Field("roomCancellationTokens"))["expiring"] = cancellation;
+        await (Task)typeof(ScreenShareServer).GetMethod("MonitorRoomExpirationAsync", Private)!
+            .Invoke(null, ["expiring", DateTimeOffset.UtcNow.AddMilliseconds(100), cancellation])!;
+
+        byte[] sent = ((MemoryStream)member.Stream).ToArray();
+        JObject expired = JObject.Parse(System.Text.Encoding.UTF8.GetString(sent, 4, BitConverter.ToInt32(sent)));
+        Assert.Equal("ROOM_EXPIRED", (string?)expired["Action"]);
+        Assert.Equal("The maximum room duration has been reached.", (string?)expired["ChatMessage"]);
+        Assert.False(rooms.ContainsKey("expiring"));
+    }
+
     [Theory]
     [InlineData("LIST_RESERVED_ROOMS", "RESERVATION_ERROR")]
     [InlineData("RESERVE_ROOM_NAME", "RESERVATION_ERROR")]
