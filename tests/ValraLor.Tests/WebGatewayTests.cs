@@ -316,4 +316,18 @@ public sealed class WebGatewayTests
         JObject closed = await guest.ExpectAsync("ROOM_CLOSED");
         Assert.Equal("The room was closed because its owner left.", (string?)closed["ChatMessage"]);
     }
+
+    [Fact]
+    public async Task RoomOfADroppedWebOwnerClosesAfterTheGrace()
+    {
+        await using var server = await ServerHarness.StartAsync(DevelopmentMode, webGateway: true);
+        var (webOwner, _) = await JoinAsync(server, "Web owner");
+        var (guest, _) = await JoinAsync(server, "Guest");
+        await using var sg = guest;
+        webOwner.Abort();
+        var dropped = DateTime.UtcNow;
+        Assert.Equal("OwnerLeft", (string?)(await guest.ExpectAsync("ROOM_CLOSED", timeout: TimeSpan.FromSeconds(60)))["RoomCloseReason"]);
+        Assert.True(DateTime.UtcNow - dropped > TimeSpan.FromSeconds(40));
+        await webOwner.DisposeAsync();
+    }
 }

@@ -128,6 +128,9 @@ internal sealed class WebViewer : IAsyncDisposable
         return false;
     }
 
+    /// <summary>Drops the connection without a close handshake, as a lost network would.</summary>
+    public void Abort() => socket.Abort();
+
     public async ValueTask DisposeAsync()
     {
         try
