@@ -68,6 +68,13 @@ public sealed class WebGatewayTests
         await viewer.ExpectAsync("MEDIA_STATE");
         await owner.ExpectAsync("READY", m => (bool?)m["IsWebViewer"] == true);
 
+        await owner.SendJsonAsync(new { Action = "CAMERA_INTENT_SET", CameraDesired = true });
+        JObject cameras = await viewer.ExpectAsync("MEDIA_STATE", m => m["CameraParticipantIds"]!.Any());
+        await owner.SendAsync(MediaV2Protocol.CreateFrame(MediaKind.Camera, owner.ClientId, (long)cameras["MediaRevision"]!, 1, new byte[] { 0xFF, 0xD8, 5 }));
+        byte[] tile = await viewer.ExpectBinaryAsync(6);
+        Assert.Equal(owner.ClientId.ToString(), Encoding.UTF8.GetString(tile, 3, BitConverter.ToUInt16(tile, 1)));
+        Assert.Equal(new byte[] { 0xFF, 0xD8, 5 }, tile[^3..]);
+
         await owner.SendJsonAsync(new { Action = "SCREEN_SHARE_REQUEST" });
         JObject state = await viewer.ExpectAsync("MEDIA_STATE", m => (Guid?)m["CurrentSharerId"] == owner.ClientId);
         await owner.SendAsync(MediaV2Protocol.CreateFrame(MediaKind.ScreenShare, owner.ClientId, (long)state["MediaRevision"]!, 1, new byte[] { 0xFF, 0xD8, 7 }));
