@@ -199,11 +199,9 @@ internal static partial class ScreenShareServer
         {
             // The entry is removed only if it is still this connection, so a replacement channel
             // registered in the meantime stays in place.
-            if (audioClient is not null &&
-                audioClients.TryGetValue(audioClient.ClientId, out var trackedClient) &&
-                ReferenceEquals(trackedClient, audioClient))
+            if (audioClient is not null)
             {
-                audioClients.TryRemove(audioClient.ClientId, out _);
+                audioClients.TryRemove(KeyValuePair.Create(audioClient.ClientId, audioClient));
             }
 
             try { stream?.Dispose(); } catch { }

@@ -243,20 +243,18 @@ internal static partial class ScreenShareServer
             await gatewayRegistry.SendAsync(session, readyBytes, WebSocketMessageType.Text);
         }
 
-        RoomMediaState roomMediaState;
+        int? maxParticipants = licenseManager?.GetDecision().License?.MaxParticipantsPerRoom;
+        FSCommunicationDTO mediaStateMsg = null;
         lock (rooms)
         {
-            // Only the reference is taken under the lock. The media state message is built after
-            // the lock is released.
-            roomMediaStates.TryGetValue(session.RoomId, out roomMediaState);
+            // The media state message is built under the lock, so it matches one consistent
+            // state. It is sent after the lock is released.
+            if (roomMediaStates.TryGetValue(session.RoomId, out var roomMediaState))
+                mediaStateMsg = BuildMediaStateMessage(session.RoomId, roomMediaState, maxParticipants);
         }
 
-        if (roomMediaState != null)
+        if (mediaStateMsg != null)
         {
-            var mediaStateMsg = BuildMediaStateMessage(
-                session.RoomId,
-                roomMediaState,
-                licenseManager?.GetDecision().License?.MaxParticipantsPerRoom);
             var mediaStateBytes = Encoding.UTF8.GetBytes(mediaStateMsg.JsonSerialize());
             await gatewayRegistry.SendAsync(session, mediaStateBytes, WebSocketMessageType.Text);
         }

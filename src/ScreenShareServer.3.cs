@@ -647,17 +647,17 @@ internal static partial class ScreenShareServer
                 throw new IOException("The new client did not accept its roster within the send timeout.");
             }
         }
-        RoomMediaState mediaState;
+        FsCSDMO.FSCommunicationDTO mediaMessage;
         lock (rooms)
         {
             // Creates the room's media state if none exists yet, so a late joiner always receives
-            // one.
-            mediaState = GetOrCreateRoomMediaStateLocked(newClient.RoomId);
+            // one. The message is built under the lock, so it matches one consistent state.
+            RoomMediaState mediaState = GetOrCreateRoomMediaStateLocked(newClient.RoomId);
+            mediaMessage = BuildMediaStateMessage(
+                newClient.RoomId,
+                mediaState,
+                licenseDecision.License?.MaxParticipantsPerRoom);
         }
-        FsCSDMO.FSCommunicationDTO mediaMessage = BuildMediaStateMessage(
-            newClient.RoomId,
-            mediaState,
-            licenseDecision.License?.MaxParticipantsPerRoom);
         byte[] mediaMessageBytes = Encoding.UTF8.GetBytes(mediaMessage.JsonSerialize());
         byte[] mediaMessageLength = BitConverter.GetBytes(mediaMessageBytes.Length);
         if (!await TrySendPacketAsync(

@@ -749,8 +749,7 @@ internal static partial class ScreenShareServer
                 $"Audio receiver {client.ComputerName} exceeded the send timeout on port {audioPort}; disconnecting.");
             // The entry is removed only if it is still this connection; a newer connection with
             // the same id stays registered.
-            if (audioClients.TryGetValue(client.ClientId, out var currentClient) && ReferenceEquals(currentClient, client))
-                audioClients.TryRemove(client.ClientId, out _);
+            audioClients.TryRemove(KeyValuePair.Create(client.ClientId, client));
             // The server-close flag is set before the socket closes, so it is already visible when
             // the connection drops.
             client.ClosedByServer = true;

@@ -503,14 +503,15 @@ internal static partial class ScreenShareServer
         if (GetCurrentSharer(roomId) == Guid.Empty || gatewayRegistry.CountInRoom(roomId) == 0)
             return Task.CompletedTask;
 
-        RoomMediaState? state;
+        int? maxParticipants = licenseManager?.GetDecision().License?.MaxParticipantsPerRoom;
+        FSCommunicationDTO? data = null;
         lock (rooms)
         {
-            roomMediaStates.TryGetValue(roomId, out state);
+            if (roomMediaStates.TryGetValue(roomId, out RoomMediaState? state))
+                data = BuildMediaStateMessage(roomId, state, maxParticipants);
         }
-        if (state == null) return Task.CompletedTask;
+        if (data == null) return Task.CompletedTask;
 
-        var data = BuildMediaStateMessage(roomId, state, licenseManager?.GetDecision().License?.MaxParticipantsPerRoom);
         return gatewayRegistry.BroadcastAsync(roomId, Encoding.UTF8.GetBytes(data.JsonSerialize()), WebSocketMessageType.Text, false);
     }
 

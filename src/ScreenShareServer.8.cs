@@ -170,18 +170,24 @@ internal static partial class ScreenShareServer
                         {
                             // A grant is valid only from the current sharer to another active
                             // client in the same room. Granting to oneself or to Guid.Empty is
-                            // rejected.
-                            if (GetCurrentSharer(senderInfo.RoomId) != senderInfo.ClientId
-                                || message.TargetClientId == Guid.Empty
-                                || message.TargetClientId == senderInfo.ClientId
-                                || !TryGetActiveRoomClient(senderInfo.RoomId, message.TargetClientId, out ClientConnection controller))
+                            // rejected. The check and the grant hold the rooms lock, under which a
+                            // change of sharer clears remote control, so a grant never outlives
+                            // the sharer that gave it.
+                            ClientConnection controller;
+                            lock (rooms)
                             {
-                                LogRejectedAction(senderInfo, "Remote control grant from " + senderInfo.ComputerName + " rejected because the target is invalid");
-                                return;
+                                if (GetCurrentSharer(senderInfo.RoomId) != senderInfo.ClientId
+                                    || message.TargetClientId == Guid.Empty
+                                    || message.TargetClientId == senderInfo.ClientId
+                                    || !TryGetActiveRoomClient(senderInfo.RoomId, message.TargetClientId, out controller))
+                                {
+                                    LogRejectedAction(senderInfo, "Remote control grant from " + senderInfo.ComputerName + " rejected because the target is invalid");
+                                    return;
+                                }
+                                // Only one controller per room is recorded, so a new grant replaces
+                                // any earlier controller.
+                                roomRemoteControllers[senderInfo.RoomId] = message.TargetClientId;
                             }
-                            // Only one controller per room is recorded, so a new grant replaces
-                            // any earlier controller.
-                            roomRemoteControllers[senderInfo.RoomId] = message.TargetClientId;
                             // ChatMessage is reused to carry the controller's display name to the
                             // other participants.
                             message.ChatMessage = GetDisplayName(controller);

@@ -93,9 +93,10 @@ internal static partial class ScreenShareServer
                         byte[] tagged = new byte[framePayload.Length + 1];
                         tagged[0] = 12;
                         Buffer.BlockCopy(framePayload.ToArray(), 0, tagged, 1, framePayload.Length);
-                        int sent = gatewayRegistry.BroadcastMedia(roomId, tagged, System.Net.WebSockets.WebSocketMessageType.Binary, mediaHeader.SenderId);
-                        // Once the frame reached at least one web viewer, request a fresh keyframe.
-                        if (sent > 0)
+                        int dropped = gatewayRegistry.BroadcastMedia(roomId, tagged, System.Net.WebSockets.WebSocketMessageType.Binary, mediaHeader.SenderId);
+                        // BroadcastMedia counts the viewers whose frame was dropped; once a frame
+                        // was dropped for at least one web viewer, request a fresh keyframe.
+                        if (dropped > 0)
                         {
                             await RequestScreenKeyFrameAsync(roomId, Guid.Empty);
                         }

@@ -372,7 +372,7 @@ internal static partial class ScreenShareServer
             Console.WriteLine(
                 $"Web gateway viewer joined: {displayName} ({gatewaySession.RemoteAddress}), room {roomId}");
             // ROOM_CREATED is logged before JOINED so the room log reads in order.
-            if (gatewaySession.WebCreatedRoom)
+            if (webCreatedRoom)
                 LogRoomEvent(gatewaySession, "ROOM_CREATED");
             LogRoomEvent(gatewaySession, "JOINED");
             // The state, roster and communication state go to the new viewer before the room is
