@@ -182,6 +182,8 @@ internal sealed class ChatTranslator
 			while (recent.Count > 0 && now - recent.Peek() > TimeSpan.FromMinutes(1)) recent.Dequeue();
 			if (recent.Count >= MaxTranslationsPerSenderPerMinute) return false;
 			recent.Enqueue(now);
+			// A queue pruned away since GetOrAdd is put back, so this send still counts.
+			recentBySender.TryAdd(senderId, recent);
 		}
 		// Once more than 256 senders are tracked, senders with no entry in the last minute are
 		// removed to bound memory.

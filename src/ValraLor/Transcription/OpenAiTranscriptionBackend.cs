@@ -65,12 +65,22 @@ internal sealed class OpenAiTranscriptionBackend : ITranscriptionBackend, IAsync
         // still honouring the caller's token.
         using var connectCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         connectCts.CancelAfter(ConnectTimeout);
-        await socket.ConnectAsync(BuildRealtimeUri(), connectCts.Token);
+        OpenAiSession session;
+        try
+        {
+            await socket.ConnectAsync(BuildRealtimeUri(), connectCts.Token);
 
-        var session = new OpenAiSession(socket, listener, _settings, languageHint, sessionTag);
-        // The configuration goes out before the session is returned, so no audio append can come
-        // before it.
-        await session.SendSessionConfigurationAsync(connectCts.Token);
+            session = new OpenAiSession(socket, listener, _settings, languageHint, sessionTag);
+            // The configuration goes out before the session is returned, so no audio append can
+            // come before it.
+            await session.SendSessionConfigurationAsync(connectCts.Token);
+        }
+        catch
+        {
+            // A failed or cancelled handshake or configuration send releases the socket.
+            socket.Dispose();
+            throw;
+        }
         session.StartReceiveLoop();
 
         TranscriptionLog.Lifecycle(
@@ -439,12 +449,17 @@ internal sealed class OpenAiTranscriptionBackend : ITranscriptionBackend, IAsync
         /// </summary>
         private void Fail(string reason)
         {
-            if (!_alive)
+            // The check and the clear hold one lock, so of concurrent failures only the first
+            // notifies the listener.
+            lock (_lifetime)
             {
-                return;
-            }
+                if (!_alive)
+                {
+                    return;
+                }
 
-            _alive = false;
+                _alive = false;
+            }
             TranscriptionLog.Lifecycle($"{_tag} session ended: {reason}");
             _listener.OnSessionFailed(reason);
         }

@@ -55,7 +55,9 @@ internal sealed class TranscriptionAudioTap {
   }
 
   public void RemoveSpeaker(string roomId, Guid senderId) {
-    if (this.speakers.TryRemove(new SpeakerKey(roomId, senderId), out var pipeline)) {
+    // The pipeline leaves the map itself once its worker has reported the removal; until then a
+    // returning speaker's frames are discarded, and the next ones start a fresh pipeline.
+    if (this.speakers.TryGetValue(new SpeakerKey(roomId, senderId), out var pipeline)) {
       pipeline.Complete();
     }
   }
@@ -68,7 +70,7 @@ internal sealed class TranscriptionAudioTap {
     // match case-insensitively, like the coordinator's per-room totals.
     foreach (var key in this.speakers.Keys) {
       if (string.Equals(key.RoomId, roomId, StringComparison.OrdinalIgnoreCase) &&
-          this.speakers.TryRemove(key, out var pipeline)) {
+          this.speakers.TryGetValue(key, out var pipeline)) {
         pipeline.Complete();
       }
     }
@@ -130,10 +132,13 @@ internal sealed class TranscriptionAudioTap {
 
         await this.owner.sink.OnSpeakerRemovedAsync(this.key);
       } catch (Exception error) {
-        // A pipeline failure must never affect the room's live audio fan-out.
-        this.owner.speakers.TryRemove(KeyValuePair.Create(this.key, this));
+        // A pipeline failure must never affect the room's live audio fan-out. The sink still
+        // hears of the removal, so the speaker's state and recognition session are closed.
+        try { await this.owner.sink.OnSpeakerRemovedAsync(this.key); } catch { }
         Console.Error.WriteLine($"[TRANSCRIPTION] Speaker pipeline for {this.key.SenderId} in room {this.key.RoomId} " +
             $"stopped: {error.Message}");
+      } finally {
+        this.owner.speakers.TryRemove(KeyValuePair.Create(this.key, this));
       }
     }
 
