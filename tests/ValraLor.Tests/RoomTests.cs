@@ -201,6 +201,9 @@ public sealed class RoomTests
 
         // A dropped owner who comes back within the grace keeps the room.
         await owner.DisposeAsync();
+        // The owner counts as returning only once the server has seen the old connection drop.
+        for (int i = 0; i < 200 && !server.Output.Contains("Client Owner removed from room"); i++)
+            await Task.Delay(50);
         var (back, backReply) = await NativeClient.ConnectAsync(server, "Owner", new { ClientInstallationId = ownerInstallation });
         await using var sb = back;
         Assert.True((bool)backReply["IsRoomOwner"]!);
