@@ -58,7 +58,13 @@ internal sealed class NativeClient : IAsyncDisposable
             message.Merge(JObject.FromObject(extra));
         client.ComputerName = (string)message["ComputerName"]!;
         await client.SendJsonAsync(message);
-        JObject reply = await client.ReceiveJsonAsync();
+        // Once admitted, room traffic may come before the client's own READY. The reply carries the
+        // licence state, and the own READY (unlike the room's copy of a READY) its audio token.
+        JObject reply;
+        do
+            reply = await client.ReceiveJsonAsync();
+        while (reply["LicenseState"]?.Type is null or JTokenType.Null
+            || (string?)reply["Action"] == "READY" && reply["AudioSessionToken"]?.Type is null or JTokenType.Null);
         if ((string?)reply["Action"] == "READY")
             client.Ready = reply;
         return (client, reply);

@@ -31,9 +31,11 @@ internal sealed class WebViewer : IAsyncDisposable
         await viewer.SendJsonAsync(join);
         while (true)
         {
+            // Once registered, room traffic (upper-case Action) may come before the session state;
+            // a refusal comes before registration, with a lower-case action.
             JObject reply = await viewer.ReceiveJsonAsync();
-            string? action = (string?)(reply["Action"] ?? reply["action"]);
-            if (action == "WEB_COMMUNICATION_GRANTED")
+            string? action = (string?)reply["Action"];
+            if (action != null && action != "WEB_SESSION_STATE")
                 continue;
             if (action == "WEB_SESSION_STATE")
                 viewer.SessionState = reply;
