@@ -90,8 +90,7 @@ internal static class ChatTranslationText
 	{
 		var builder = new StringBuilder(value.Length);
 		var pendingSpace = false;
-		var text = value.Trim();
-		foreach (var character in text)
+		foreach (var character in value.Trim())
 		{
 			if (char.IsWhiteSpace(character)) pendingSpace = true;
 			else

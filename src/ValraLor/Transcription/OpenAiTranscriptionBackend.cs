@@ -169,14 +169,14 @@ internal sealed class OpenAiTranscriptionBackend : ITranscriptionBackend, IAsync
         // An unparsable body throws to the caller. An empty or missing message content returns an
         // empty map.
         var completion = JObject.Parse(body);
-        var content2 = completion.SelectToken("choices[0].message.content")?.Value<string>();
-        if (string.IsNullOrWhiteSpace(content2))
+        var messageContent = completion.SelectToken("choices[0].message.content")?.Value<string>();
+        if (string.IsNullOrWhiteSpace(messageContent))
         {
             return result;
         }
 
         // The content must itself be a JSON object, or parsing throws.
-        foreach (var property in JObject.Parse(content2).Properties())
+        foreach (var property in JObject.Parse(messageContent).Properties())
         {
             // Non-string and blank values are dropped, so the map can hold fewer languages than
             // requested. Keys are trimmed and lower-cased, and if two normalise to the same code,

@@ -167,7 +167,6 @@ internal static class SentenceSplitter
             return pending;
         }
 
-        var joined = pending.Length == 0 ? fragment.TrimStart() : pending + fragment;
-        return joined;
+        return pending.Length == 0 ? fragment.TrimStart() : pending + fragment;
     }
 }

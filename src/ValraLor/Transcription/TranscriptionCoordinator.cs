@@ -228,7 +228,7 @@ internal sealed class TranscriptionCoordinator : ISpeechSink {
         }
 
         // A very long run without a terminator is delivered as a sentence of its own.
-        if (this.segmentText.Length >= 300) {
+        if (this.segmentText.Length >= SentenceSplitter.MaximumPendingLength) {
           completed.Add((this.segmentText.Trim(), this.sentenceId++));
           this.segmentText = string.Empty;
         }
