@@ -124,7 +124,7 @@ internal static class CrashLogger
             .GetName()
             .Version?.ToString() ?? "unknown";
 
-        var report = new System.Text.StringBuilder()
+        var report = new StringBuilder()
             .AppendLine($"Timestamp: {DateTime.Now:O}")
             .AppendLine($"UTC timestamp: {DateTime.UtcNow:O}")
             .AppendLine($"Context: {context}")

@@ -367,10 +367,10 @@ internal sealed class ServerSettings
     /// </summary>
     private sealed class ServerSettingsFile
     {
-        public int MainPort { get; init; } = 8888;
-        public int AudioPort { get; init; } = 8889;
+        public int MainPort { get; init; } = DefaultMainPort;
+        public int AudioPort { get; init; } = DefaultAudioPort;
         public bool WebGatewayEnabled { get; init; }
-        public int WebGatewayPort { get; init; } = 8890;
+        public int WebGatewayPort { get; init; } = DefaultWebGatewayPort;
         public bool DemoModeEnabled { get; init; }
         public string WebViewerUrl { get; init; } = string.Empty;
         public string ImprintUrl { get; init; } = string.Empty;
