@@ -54,7 +54,7 @@ internal static partial class ScreenShareServer
             }
             catch (Exception ex)
             {
-                ValraLor.FileLogger.LogWithoutBlock(client, $"TLS handshake failed: {ex.Message}");
+                FileLogger.LogWithoutBlock(client, $"TLS handshake failed: {ex.Message}");
                 lifecycleEventLogged = true;
                 throw;
             }
@@ -95,7 +95,7 @@ internal static partial class ScreenShareServer
                     detail = plainText;
                 else
                     detail = $"length: {length}";
-                ValraLor.FileLogger.Log(client, $"Invalid handshake: {detail}");
+                FileLogger.Log(client, $"Invalid handshake: {detail}");
                 lifecycleEventLogged = true;
                 throw new Exception($"Invalid request ({detail})");
             }
@@ -119,7 +119,7 @@ internal static partial class ScreenShareServer
                 // exception.
                 if (!string.IsNullOrEmpty(requiredSecret) && connection.Secret != requiredSecret)
                 {
-                    ValraLor.FileLogger.Log(client, $"Invalid secret for version query from {ValraLor.FileLogger.GetRemoteEndpoint(client)}");
+                    FileLogger.Log(client, $"Invalid secret for version query from {FileLogger.GetRemoteEndpoint(client)}");
                     return;
                 }
 
@@ -143,7 +143,7 @@ internal static partial class ScreenShareServer
             // ComputerName; the pattern match proves it for the compiler too.
             if(connection is not { Action: "CONNECT", RoomId.Length: > 0, ComputerName.Length: > 0 })
             {
-                ValraLor.FileLogger.Log(client, $"Invalid handshake: action={connection?.Action ?? "<null>"}");
+                FileLogger.Log(client, $"Invalid handshake: action={connection?.Action ?? "<null>"}");
                 lifecycleEventLogged = true;
                 throw new Exception($"Invalid Request: Action={connection?.Action}, Room={connection?.RoomId}");
             }
@@ -151,7 +151,7 @@ internal static partial class ScreenShareServer
             // An empty or unset configured secret disables this check.
             if (!string.IsNullOrEmpty(requiredSecret) && connection.Secret != requiredSecret)
             {
-                ValraLor.FileLogger.Log(client, $"Invalid secret from {ValraLor.FileLogger.GetRemoteEndpoint(client)}");
+                FileLogger.Log(client, $"Invalid secret from {FileLogger.GetRemoteEndpoint(client)}");
                 lifecycleEventLogged = true;
                 throw new Exception("Invalid secret");
             }
@@ -181,9 +181,9 @@ internal static partial class ScreenShareServer
             // Reject clients that did not negotiate the wire-format
             // version this server speaks. Checked before the ready response so a
             // mismatched client never receives state it cannot parse.
-            if (connection.ProtocolVersion != 1)
+            if (connection.ProtocolVersion != CurrentProtocolVersion)
             {
-                ValraLor.FileLogger.LogWithoutBlock(client,
+                FileLogger.LogWithoutBlock(client,
                     $"Connection rejected: client {connection.ComputerName} sent ProtocolVersion {connection.ProtocolVersion}, server requires 1.");
                 await SendHandshakeResponseAsync(stream, "UPDATE_REQUIRED",
                     "This client is incompatible with the server. Please update.", activeDecision);
@@ -213,7 +213,7 @@ internal static partial class ScreenShareServer
                     securityPolicy);
                 if (lockout.IsLocked)
                 {
-                    ValraLor.FileLogger.LogEvent(
+                    FileLogger.LogEvent(
                         connection.RemoteAddress,
                         $"Join refused: {connection.ComputerName} is locked out after too many invalid room join attempts");
                     await SendHandshakeResponseAsync(stream, "CLIENT_LOCKED",
@@ -235,7 +235,7 @@ internal static partial class ScreenShareServer
                     connection.ClientInstallationId,
                     GetRemoteAddress(client),
                     securityPolicy);
-                ValraLor.FileLogger.LogEvent(connection.RemoteAddress,
+                FileLogger.LogEvent(connection.RemoteAddress,
                     $"Join refused: {connection.ComputerName} sent an invalid room name" +
                     (roomNameFailure.IsLocked ? ", now locked out" : ""));
                 await SendHandshakeResponseAsync(stream,
@@ -753,7 +753,7 @@ internal static partial class ScreenShareServer
                     }
                 }
 
-                ValraLor.FileLogger.LogEvent(connection.RemoteAddress,
+                FileLogger.LogEvent(connection.RemoteAddress,
                     $"Join refused: {connection.ComputerName}, room {connection.RoomId}: {failureCode}: {failureReason}");
                 LogRoomEvent(connection, "JOIN_REJECTED", $"{failureCode}: {failureReason}");
 
@@ -788,10 +788,9 @@ internal static partial class ScreenShareServer
             // This returns only when the client disconnects, and then the finally block cleans up.
             await ProcessClientCommunicationAsync(connection, stream);
         }
-        catch (Exception ex) when (lifecycleEventLogged)
+        catch (Exception) when (lifecycleEventLogged)
         {
             // The precise handshake failure was already logged at its source.
-            _ = ex;
         }
         catch (Exception ex)
         {
@@ -804,7 +803,7 @@ internal static partial class ScreenShareServer
                 detail.Append(" -> ").Append(cause.GetType().Name)
                     .Append(": ").Append(cause.Message);
             }
-            ValraLor.FileLogger.LogWithoutBlock(client,
+            FileLogger.LogWithoutBlock(client,
                 $"Invalid request: action={connection?.Action ?? "<unknown>"}, " +
                 $"room={connection?.RoomId ?? "<unknown>"}: {detail}");
         }

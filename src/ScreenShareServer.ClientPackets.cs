@@ -494,7 +494,7 @@ internal static partial class ScreenShareServer
                                 || pending.SharingClientId != senderInfo.ClientId
                                 || GetCurrentSharer(senderInfo.RoomId) != senderInfo.ClientId
                                 || pending.RequestingClientId != message.TargetClientId
-                                || payloadSize > 4194304L
+                                || payloadSize > MAX_REMOTE_PASTE_BYTES
                                 || (hasError ? message.ClipboardError.Length > MAX_OWNER_SECRET_FIELD_LENGTH : payloadSize == 0L);
 
                             if (invalidResponse)
@@ -543,7 +543,7 @@ internal static partial class ScreenShareServer
                             // Formatted paste needs RTF or HTML. The plain-text part alone is not
                             // enough. The combined size is capped at 4194304 bytes.
                             if ((string.IsNullOrEmpty(message.ClipboardRtf) && string.IsNullOrEmpty(message.ClipboardHtml))
-                                || GetRemoteClipboardPayloadSize(message.ChatMessage, message.ClipboardRtf, message.ClipboardHtml) > 4194304L)
+                                || GetRemoteClipboardPayloadSize(message.ChatMessage, message.ClipboardRtf, message.ClipboardHtml) > MAX_REMOTE_PASTE_BYTES)
                             {
                                 LogRejectedAction(senderInfo, "Formatted remote paste from " + senderInfo.ComputerName + " rejected because of invalid clipboard data");
                                 return;
@@ -772,7 +772,7 @@ internal static partial class ScreenShareServer
 
             // Audio packets of type 3 are not accepted on this channel and are always discarded. A
             // one-byte packet with type 3 is not caught by this check.
-            if (data.Length > 1 && data[0] == 3)
+            if (data.Length > 1 && (PacketCategory)data[0] == PacketCategory.AUDIO)
             {
                 if (debugMessages)
                 {

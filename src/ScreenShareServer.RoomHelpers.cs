@@ -524,7 +524,7 @@ internal static partial class ScreenShareServer
         // PINs are 1 to 8 ASCII digits kept as text, so " 0042 " becomes "0042" with the leading
         // zeros intact.
         return length > 0
-               && length <= 8
+               && length <= MAX_ROOM_PIN_LENGTH
                && normalized.All(char.IsAsciiDigit);
     }
 

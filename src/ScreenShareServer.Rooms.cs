@@ -348,7 +348,7 @@ internal static partial class ScreenShareServer
     {
         // For example, 31 emoji are 31 text elements and exceed the limit, though they span many
         // more UTF-16 chars.
-        return new System.Globalization.StringInfo(message).LengthInTextElements > 30;
+        return new StringInfo(message).LengthInTextElements > 30;
     }
 
     /// <summary>
@@ -708,7 +708,7 @@ internal static partial class ScreenShareServer
         // 101-byte packet becomes 117 bytes with the sender id after the type byte.
         relayed[0] = data[0];
         senderId.TryWriteBytes(relayed.AsSpan(1, 16));
-        System.Buffer.BlockCopy(data, 1, relayed, 17, data.Length - 1);
+        Buffer.BlockCopy(data, 1, relayed, 17, data.Length - 1);
         if (webGatewayEnabled)
         {
             // The gateway receives the original packet without the inserted sender id.
@@ -726,7 +726,7 @@ internal static partial class ScreenShareServer
         if (debugMessages)
         {
             Interlocked.Increment(ref audioPacketCount);
-            long now = System.DateTime.UtcNow.Ticks;
+            long now = DateTime.UtcNow.Ticks;
             long last = Interlocked.Read(ref lastAudioLogTicks);
             // Counts are logged at most about once per second. The byte figure excludes the type
             // byte.

@@ -370,7 +370,7 @@ internal static partial class ScreenShareServer
                 // the Run*WithSlotAsync wrapper.
                 if (!mainConnectionSlots.Wait(0))
                 {
-                    FileLogger.Log(client, $"Main connection limit ({256}) reached");
+                    FileLogger.Log(client, $"Main connection limit ({MAX_MAIN_CONNECTIONS}) reached");
                     client.Close();
                     continue;
                 }
@@ -417,7 +417,7 @@ internal static partial class ScreenShareServer
                 }
                 if (!audioConnectionSlots.Wait(0))
                 {
-                    FileLogger.Log(client, $"Audio connection limit ({256}) reached");
+                    FileLogger.Log(client, $"Audio connection limit ({MAX_AUDIO_CONNECTIONS}) reached");
                     client.Close();
                     continue;
                 }

@@ -156,7 +156,7 @@ static partial class ScreenShareServer
     /// Ten invalid room IDs from one gateway client, or from one IP, trigger a 60-minute lockout
     /// for that client or IP.
     /// </summary>
-    static readonly FsRdpLicensing.LicenseSecurityPolicy GatewayInvalidRoomIdLockoutPolicy =
+    static readonly LicenseSecurityPolicy GatewayInvalidRoomIdLockoutPolicy =
         new()
         {
             MaxInvalidRoomIdAttemptsPerClient = 10,
@@ -169,13 +169,13 @@ static partial class ScreenShareServer
     static readonly RoomAudioModerationStore roomAudioModeration = new();
     static readonly SupporterSessionRegistry supporterSessionRegistry = new();
     static readonly GatewayRoomRegistry gatewayRegistry = new();
-    static readonly ValraLor.WebGateway.WebViewerCommunicationGrantStore gatewayCommunicationGrants = new();
+    static readonly WebViewerCommunicationGrantStore gatewayCommunicationGrants = new();
     /// <summary>
     /// At most 256 main connections and 256 audio connections are held at once. Each pool has its
     /// own semaphore, so one cannot starve the other.
     /// </summary>
-    static readonly SemaphoreSlim mainConnectionSlots = new(256, 256);
-    static readonly SemaphoreSlim audioConnectionSlots = new(256, 256);
+    static readonly SemaphoreSlim mainConnectionSlots = new(MAX_MAIN_CONNECTIONS, MAX_MAIN_CONNECTIONS);
+    static readonly SemaphoreSlim audioConnectionSlots = new(MAX_AUDIO_CONNECTIONS, MAX_AUDIO_CONNECTIONS);
     static readonly TimeSpan WebOwnerReconnectGrace = TimeSpan.FromSeconds(45);
     /// <summary>
     /// Pending web-owner closes are guarded by their own lock object rather than by the dictionary
@@ -187,7 +187,7 @@ static partial class ScreenShareServer
     /// These three image-transfer tables are updated together and share one lock, so per-room byte
     /// and count totals stay consistent with the transfer entries.
     /// </summary>
-    static readonly Dictionary<(string CommandId, long Offset), GatewayImageTransferState> gatewayImageTransfers = new();
+    static readonly Dictionary<(string RoomId, long TransferId), GatewayImageTransferState> gatewayImageTransfers = new();
     static readonly Dictionary<string, long> gatewayImageBytesByRoom = new(StringComparer.OrdinalIgnoreCase);
     static readonly Dictionary<string, int> gatewayImageTransferCountsByRoom = new(StringComparer.OrdinalIgnoreCase);
     static readonly object gatewayImageTransfersSync = new();
@@ -261,8 +261,7 @@ static partial class ScreenShareServer
 
             string speakerLanguage = null;
             HashSet<string> targetLanguages = new(StringComparer.OrdinalIgnoreCase);
-            // The room's list is not thread-safe, so it is read under the rooms lock. Sends happen
-            // after the lock is released because C# forbids await inside a lock body.
+            // The room's list is not thread-safe, so it is read under the rooms lock.
             lock (rooms)
             {
                 if (!rooms.TryGetValue(roomId, out var roomClients))

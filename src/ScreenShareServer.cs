@@ -68,9 +68,9 @@ internal static partial class ScreenShareServer
     // Real supporters and attendees should remain far below these operational limits.
     private const int MAX_MAIN_CONNECTIONS = 256;
     private const int MAX_AUDIO_CONNECTIONS = 256;
-    private static ValraLor.Transcription.TranscriptionAudioTap transcriptionTap;
-    private static ValraLor.Transcription.TranscriptionCoordinator transcriptionCoordinator;
-    private static ValraLor.Transcription.ChatTranslator chatTranslator;
+    private static TranscriptionAudioTap transcriptionTap;
+    private static TranscriptionCoordinator transcriptionCoordinator;
+    private static ChatTranslator chatTranslator;
 
     private const int CurrentProtocolVersion = 1;
     private static X509Certificate2 webGatewayCert;
@@ -231,7 +231,7 @@ internal static partial class ScreenShareServer
             ChatMessage = reason
         };
 
-        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(endedDto.JsonSerialize());
+        byte[] bytes = Encoding.UTF8.GetBytes(endedDto.JsonSerialize());
         // A native connection is used when present; otherwise the notice goes to a web gateway
         // session, as text and with no length prefix.
         if (TryGetActiveRoomClient(roomId, sharerId, out ClientConnection targetClient) && targetClient != null)
@@ -398,7 +398,7 @@ internal static partial class ScreenShareServer
         // 2.1 s give true, false, true. roomKeyFrameRequestTicks is a plain Dictionary, so the
         // caller must hold its lock.
         if (roomKeyFrameRequestTicks.TryGetValue(roomId, out long lastTicks) &&
-            nowTicks - lastTicks < KeyFrameRequestThrottleSeconds * (long)TimeSpan.TicksPerSecond)
+            nowTicks - lastTicks < KeyFrameRequestThrottleSeconds * TimeSpan.TicksPerSecond)
         {
             return false;
         }
@@ -571,7 +571,7 @@ internal static partial class ScreenShareServer
         chat.ChatMessageId = Guid.Empty;
         chat.ChatTranslationLanguage = null;
 
-        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(chat.JsonSerialize());
+        byte[] bytes = Encoding.UTF8.GetBytes(chat.JsonSerialize());
         Console.WriteLine($"Private chat from room {roomId} ({senderId}) to its owner in room {away.RoomId}");
         // A failed send drops the owner's connection, but the chat still counts as handled, so the
         // method returns true.
@@ -871,7 +871,7 @@ internal static partial class ScreenShareServer
             RoomId = target.RoomId,
             ChatMessage = message
         };
-        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(errorDto.JsonSerialize());
+        byte[] bytes = Encoding.UTF8.GetBytes(errorDto.JsonSerialize());
         // The send result is ignored; a failure here does not drop the client.
         await TrySendPacketAsync(target.Stream, target.StreamLock, BitConverter.GetBytes(bytes.Length), bytes);
     }
