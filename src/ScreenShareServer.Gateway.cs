@@ -228,10 +228,10 @@ internal static partial class ScreenShareServer
                 string ownerId =
                     GetRoomOwnerSupporterId(roomId)
                     ?? supporterRoomNameReservationStore.GetOwningSupporterId(roomId);
-                string? ownerSecret = null;
+                string? roomPin = null;
                 lock (rooms)
                 {
-                    roomPins.TryGetValue(roomId, out ownerSecret);
+                    roomPins.TryGetValue(roomId, out roomPin);
                 }
                 // The owner secret is checked first, so an owner gets in even while a broadcast is
                 // running or a PIN is set.
@@ -249,9 +249,9 @@ internal static partial class ScreenShareServer
                 {
                     broadcastViewer = true;
                 }
-                else if (!string.IsNullOrEmpty(ownerSecret)
+                else if (!string.IsNullOrEmpty(roomPin)
                     && (string.IsNullOrEmpty(password)
-                        || !RoomPinMatches(ownerSecret, password)))
+                        || !RoomPinMatches(roomPin, password)))
                 {
                     RoomJoinLockoutDecision lockout = gatewayJoinAttemptLimiter.RecordFailure(
                         Guid.Empty,

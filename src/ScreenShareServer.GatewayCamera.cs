@@ -44,17 +44,16 @@ static partial class ScreenShareServer
         if (payloadBytes <= 0 || payloadBytes > 200_000 ||
             (!session.ChatAllowed && !session.MicrophoneAllowed) ||
             !IsGatewayCommunicationActive(session) ||
-            !CheckMediaRateLimit(session.ClientId, MediaKind.Camera, 8))
+            !CheckMediaRateLimit(session.ClientId, MediaKind.Camera, MaxCameraFramesPerSecond))
             return;
 
         long revision = 0;
         Guid screenSharerId = Guid.Empty;
         FSCommunicationDTO restored = null;
         bool allowed;
-        var roomLock = rooms;
         // Media state is read under the rooms lock so revision, sharer and activity stay
         // consistent with camera membership.
-        lock (roomLock)
+        lock (rooms)
         {
             roomMediaStates.TryGetValue(session.RoomId, out var mediaState);
             allowed = mediaState?.CameraActive.Contains(session.ClientId) == true;

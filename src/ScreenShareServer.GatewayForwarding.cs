@@ -20,9 +20,9 @@ internal static partial class ScreenShareServer
         FSCommunicationDTO? state = null;
         lock (rooms)
         {
-            if (roomMediaStates.TryGetValue(roomId, out var rms))
+            if (roomMediaStates.TryGetValue(roomId, out var mediaState))
             {
-                state = BuildMediaStateMessage(roomId, rms, maxAllowed);
+                state = BuildMediaStateMessage(roomId, mediaState, maxAllowed);
             }
         }
 
@@ -57,41 +57,41 @@ internal static partial class ScreenShareServer
                 // A header that fails to parse, or a room that hides participants from web
                 // viewers, drops the frame, and the return below keeps a media frame from reaching
                 // the other branches.
-                if (FsCSDMO.MediaV2Protocol.TryParseHeader(data, out FsCSDMO.MediaFrameHeader mediaHeader) && webViewersAllowed)
+                if (MediaV2Protocol.TryParseHeader(data, out MediaFrameHeader mediaHeader) && webViewersAllowed)
                 {
                     // The payload is everything after the 49-byte header.
                     ReadOnlySpan<byte> framePayload = data.AsSpan(49);
 
-                    if (mediaHeader.Kind == FsCSDMO.MediaKind.Video)
+                    if (mediaHeader.Kind == MediaKind.Video)
                     {
                         byte[] tagged = new byte[framePayload.Length + 1];
-                        tagged[0] = 1;
+                        tagged[0] = GatewayFrameJpeg;
                         Buffer.BlockCopy(framePayload.ToArray(), 0, tagged, 1, framePayload.Length);
                         gatewayRegistry.BroadcastMedia(roomId, tagged, System.Net.WebSockets.WebSocketMessageType.Binary, mediaHeader.SenderId);
                     }
-                    else if (mediaHeader.Kind == FsCSDMO.MediaKind.Camera)
+                    else if (mediaHeader.Kind == MediaKind.Camera)
                     {
                         // Camera frames are tagged 0x06 (a camera tile) and prefixed with the sender's connection GUID.
                         byte[] idText = Encoding.UTF8.GetBytes(mediaHeader.SenderId.ToString());
                         // Layout: tag, 2-byte id length, id text, payload. The default Guid text
                         // is 36 characters, so a 500-byte payload gives 3+36+500 = 539 bytes.
                         byte[] tagged = new byte[3 + idText.Length + framePayload.Length];
-                        int j = 0;
-                        tagged[j++] = 6;
+                        int offset = 0;
+                        tagged[offset++] = GatewayFrameCameraTile;
                         // BitConverter writes in the machine's byte order, which the browser side
                         // has to read the same way.
-                        BitConverter.GetBytes((ushort)idText.Length).CopyTo(tagged, j);
-                        j += 2;
-                        idText.CopyTo(tagged, j);
-                        j += idText.Length;
-                        Buffer.BlockCopy(framePayload.ToArray(), 0, tagged, j, framePayload.Length);
+                        BitConverter.GetBytes((ushort)idText.Length).CopyTo(tagged, offset);
+                        offset += 2;
+                        idText.CopyTo(tagged, offset);
+                        offset += idText.Length;
+                        Buffer.BlockCopy(framePayload.ToArray(), 0, tagged, offset, framePayload.Length);
                         gatewayRegistry.BroadcastMedia(roomId, tagged, System.Net.WebSockets.WebSocketMessageType.Binary, mediaHeader.SenderId);
                     }
-                    else if (mediaHeader.Kind == FsCSDMO.MediaKind.ScreenShare)
+                    else if (mediaHeader.Kind == MediaKind.ScreenShare)
                     {
                         // Screen-share frames are tagged 0x0C so they are told apart from camera video.
                         byte[] tagged = new byte[framePayload.Length + 1];
-                        tagged[0] = 12;
+                        tagged[0] = GatewayFrameScreenDelta;
                         Buffer.BlockCopy(framePayload.ToArray(), 0, tagged, 1, framePayload.Length);
                         int dropped = gatewayRegistry.BroadcastMedia(roomId, tagged, System.Net.WebSockets.WebSocketMessageType.Binary, mediaHeader.SenderId);
                         // BroadcastMedia counts the viewers whose frame was dropped; once a frame
@@ -114,7 +114,7 @@ internal static partial class ScreenShareServer
 
                 // The whole frame, including its leading 255, follows the 0x01 tag.
                 byte[] taggedFrame = new byte[data.Length + 1];
-                taggedFrame[0] = 1;
+                taggedFrame[0] = GatewayFrameJpeg;
                 Buffer.BlockCopy(data, 0, taggedFrame, 1, data.Length);
                 gatewayRegistry.BroadcastMedia(roomId, taggedFrame, System.Net.WebSockets.WebSocketMessageType.Binary);
                 return;
@@ -170,17 +170,17 @@ internal static partial class ScreenShareServer
     /// </summary>
     private static async Task ForwardFileTransferToGatewayAsync(string roomId, byte[] data, bool webViewersAllowed)
     {
-        if (!webViewersAllowed || !FsCSDMO.FileTransferProtocol.TryGetCommand(data, out FsCSDMO.FileTransferCommand command))
+        if (!webViewersAllowed || !FileTransferProtocol.TryGetCommand(data, out FileTransferCommand command))
             return;
 
         switch (command)
         {
-            case FsCSDMO.FileTransferCommand.Start:
+            case FileTransferCommand.Start:
                 // Sweeping before the quota check lets stale transfers free their slots for this
                 // one.
                 SweepExpiredGatewayImageTransfers();
 
-                if (!FsCSDMO.FileTransferProtocol.TryParseStart(data, out FsCSDMO.FileTransferStart? start) || start == null)
+                if (!FileTransferProtocol.TryParseStart(data, out FileTransferStart? start) || start == null)
                     return;
 
                 if (!IsWebViewerViewableFileName(start.FileName)
@@ -207,7 +207,7 @@ internal static partial class ScreenShareServer
                     // and byte caps; a Start over any limit is ignored and its chunks then find no
                     // state.
                     if (gatewayImageTransfersReserved >= MaxGatewayImageTransfersTotal
-                        || roomTransfers >= 4
+                        || roomTransfers >= MaxGatewayImageTransfersPerRoom
                         || gatewayImageBytesReserved + start.TotalSize > MaxGatewayImageBytesTotal
                         || roomBytes + start.TotalSize > MaxGatewayImageBytesPerRoom)
                         return;
@@ -232,8 +232,8 @@ internal static partial class ScreenShareServer
 
                 return;
 
-            case FsCSDMO.FileTransferCommand.Chunk:
-                if (!FsCSDMO.FileTransferProtocol.TryGetTransferId(data, out long chunkTransferId))
+            case FileTransferCommand.Chunk:
+                if (!FileTransferProtocol.TryGetTransferId(data, out long chunkTransferId))
                     return;
 
                 // Chunk data is everything after the first 10 bytes.
@@ -258,8 +258,8 @@ internal static partial class ScreenShareServer
 
                 return;
 
-            case FsCSDMO.FileTransferCommand.End:
-                if (!FsCSDMO.FileTransferProtocol.TryGetTransferId(data, out long endTransferId))
+            case FileTransferCommand.End:
+                if (!FileTransferProtocol.TryGetTransferId(data, out long endTransferId))
                     return;
 
                 GatewayImageTransferState image;
@@ -280,7 +280,7 @@ internal static partial class ScreenShareServer
                     if (data.Length != 42
                         || image.Buffer.Length != image.TotalSize)
                     {
-                        ValraLor.FileLogger.LogEvent(
+                        FileLogger.LogEvent(
                             null,
                             $"[WEBIMG] Room {roomId}: transfer {endTransferId:X16} ({image.FileName}) dropped - " +
                             $"incomplete ({image.Buffer.Length}/{image.TotalSize} bytes)");
@@ -297,7 +297,7 @@ internal static partial class ScreenShareServer
                     if (!CryptographicOperations.FixedTimeEquals(
                             SHA256.HashData(content.AsSpan(0, length)), expectedHash))
                     {
-                        ValraLor.FileLogger.LogEvent(
+                        FileLogger.LogEvent(
                             null,
                             $"[WEBIMG] Room {roomId}: transfer {endTransferId:X16} ({image.FileName}) dropped - SHA-256 mismatch");
                         return;
@@ -313,7 +313,7 @@ internal static partial class ScreenShareServer
                     // 0x03 = complete image mirrored to the gateway peers.
                     byte[] mirrored = new byte[3 + sender.Length + 2 + fileName.Length + length];
                     int offset = 0;
-                    mirrored[offset++] = 0x03;
+                    mirrored[offset++] = GatewayFrameImage;
                     BitConverter.GetBytes((ushort)sender.Length).CopyTo(mirrored, offset);
                     offset += 2;
                     sender.CopyTo(mirrored, offset);
@@ -343,8 +343,8 @@ internal static partial class ScreenShareServer
 
                 return;
 
-            case FsCSDMO.FileTransferCommand.Cancel:
-                if (FsCSDMO.FileTransferProtocol.TryGetTransferId(data, out long cancelTransferId))
+            case FileTransferCommand.Cancel:
+                if (FileTransferProtocol.TryGetTransferId(data, out long cancelTransferId))
                 {
                     lock (gatewayImageTransfersSync)
                     {

@@ -47,7 +47,7 @@ internal static partial class ScreenShareServer
                 return;
             // Length must exceed 1 so there is payload after the type byte. The rate limiter is
             // checked last, so tokens are only spent when every other condition already passed.
-            if (data[0] == 4
+            if (data[0] == GatewayFrameMicrophone
                 && data.Length > 1 && data.Length <= MAX_AUDIO_PACKET_SIZE
                 && session.MicrophoneAllowed && IsGatewayCommunicationActive(session)
                 && session.MicrophoneRateLimiter.TryConsume(data.Length))
@@ -56,7 +56,7 @@ internal static partial class ScreenShareServer
                 // byte changes, from the inbound audio type 4 to the outbound type 3. For example,
                 // a 321-byte packet stays 321 bytes, with bytes 1..320 copied unchanged.
                 var forwarded = new byte[data.Length];
-                forwarded[0] = 3;
+                forwarded[0] = (byte)PacketCategory.AUDIO;
                 Buffer.BlockCopy(data, 1, forwarded, 1, data.Length - 1);
                 // The sender's id is passed as the excluded recipient so the speaker does not hear
                 // their own audio.
@@ -64,13 +64,13 @@ internal static partial class ScreenShareServer
                 return;
             }
 
-            if (data[0] == 5)
+            if (data[0] == GatewayFrameCamera)
             {
                 await ProcessCameraPayloadAsync(session, data);
                 return;
             }
 
-            if (data[0] == 7)
+            if (data[0] == GatewayFrameScreen)
             {
                 await HandleGatewayScreenFrameAsync(session, data);
                 return;
@@ -78,7 +78,7 @@ internal static partial class ScreenShareServer
 
             // Type bytes 8 through 11 all belong to file uploads; the upload handler distinguishes
             // them.
-            if (data[0] >= 8 && data[0] <= 11)
+            if (data[0] >= GatewayFrameFileStart && data[0] <= GatewayFrameFileCancel)
             {
                 await HandleGatewayFileUploadAsync(session, data);
                 return;

@@ -84,9 +84,9 @@ internal static partial class ScreenShareServer
 
         // The broadcast runs after the lock is released because an await cannot occur inside a
         // lock block. Nothing is sent when the builder returns null.
-        byte[]? keyFrameData = BuildScreenKeyFrameNotRestoredMessage(roomId);
-        if (keyFrameData != null)
-            await BroadcastToRoomAsync(roomId, Guid.Empty, BitConverter.GetBytes(keyFrameData.Length), keyFrameData);
+        byte[]? mediaStateMessage = BuildScreenKeyFrameNotRestoredMessage(roomId);
+        if (mediaStateMessage != null)
+            await BroadcastToRoomAsync(roomId, Guid.Empty, BitConverter.GetBytes(mediaStateMessage.Length), mediaStateMessage);
     }
 
     /// <summary>
@@ -114,7 +114,7 @@ internal static partial class ScreenShareServer
     private static int GatewayControlMessageLimit(GatewayViewerSession? session) =>
         session is not null && session.ChatAllowed
             ? MaxGatewayGrantedControlMessageBytes
-            : 16384;
+            : MaxGatewayControlMessageBytes;
 
     private static async Task HandleGatewayScreenFrameAsync(GatewayViewerSession session, byte[] data)
     {
@@ -147,11 +147,10 @@ internal static partial class ScreenShareServer
 
         if (!isActiveSharer) return;
 
-        MediaKind mediaKind = MediaKind.Screen;
         // The sequence advances only for frames that are actually relayed. Frames rejected above
         // use no number.
         byte[] frame = MediaV2Protocol.CreateFrame(
-            mediaKind,
+            MediaKind.Screen,
             session.ClientId,
             revision,
             ++session.ScreenSequence,
@@ -176,7 +175,7 @@ internal static partial class ScreenShareServer
 
         switch (data[0])
         {
-            case 8: // Browser-to-native FileTransferStart, without the native host path.
+            case GatewayFrameFileStart: // Browser-to-native FileTransferStart, without the native host path.
             {
                 // A second start while an upload is open is refused, not queued.
                 if (session.ActiveFileUpload != null)
@@ -209,7 +208,7 @@ internal static partial class ScreenShareServer
                 await BroadcastGatewayFilePacketAsync(session, packet);
                 return;
             }
-            case 9: // Browser-to-native FileTransferChunk.
+            case GatewayFrameFileChunk: // Browser-to-native FileTransferChunk.
             {
                 var upload = session.ActiveFileUpload;
                 int payloadLength = data.Length - 1;
@@ -235,7 +234,7 @@ internal static partial class ScreenShareServer
                 }
                 return;
             }
-            case 10: // Browser-to-native FileTransferEnd. Always release the hash even if the byte count is wrong.
+            case GatewayFrameFileEnd: // Browser-to-native FileTransferEnd. Always release the hash even if the byte count is wrong.
             {
                 var upload = session.ActiveFileUpload;
                 if (upload == null) return;
@@ -264,7 +263,7 @@ internal static partial class ScreenShareServer
                 }
                 return;
             }
-            case 11: // Browser cancel.
+            case GatewayFrameFileCancel: // Browser cancel.
                 await CancelGatewayFileUploadAsync(session);
                 return;
         }
@@ -307,7 +306,7 @@ internal static partial class ScreenShareServer
         long id;
         // Zero is never issued as a transfer id. The upper bound is exclusive, so long.MaxValue is
         // never issued either.
-        do { id = System.Random.Shared.NextInt64(long.MinValue, long.MaxValue); } while (id == 0);
+        do { id = Random.Shared.NextInt64(long.MinValue, long.MaxValue); } while (id == 0);
         return id;
     }
 
@@ -451,7 +450,7 @@ internal static partial class ScreenShareServer
                                                      .Select(transfer => transfer.Key).ToList())
             {
                 if (gatewayImageTransfers.Remove(key, out var state))
-                    ReleaseGatewayImageTransferLocked(key.Item1, state);
+                    ReleaseGatewayImageTransferLocked(key.RoomId, state);
             }
         }
     }
@@ -576,7 +575,7 @@ internal static partial class ScreenShareServer
             // and 101 input bytes give 1 + 2 + 36 + 100 = 139 bytes.
             byte[] packet = new byte[1 + 2 + senderBytes.Length + data.Length - 1];
             int offset = 0;
-            packet[offset++] = 2; // stream id + sender id + payload
+            packet[offset++] = GatewayFrameAudio; // stream id + sender id + payload
             BitConverter.GetBytes((ushort)senderBytes.Length).CopyTo(packet, offset);
             offset += 2;
             senderBytes.CopyTo(packet, offset);

@@ -11,8 +11,7 @@ internal static partial class ScreenShareServer
 {
     public static async Task HandleBinaryMessage(byte[] data, ClientConnection senderInfo)
     {
-        MediaFrameHeader header = default;
-        if (!MediaV2Protocol.TryParseHeader(data, out header))
+        if (!MediaV2Protocol.TryParseHeader(data, out MediaFrameHeader header))
         {
             LogMediaGateRejection(senderInfo, "malformed Media-V2 header");
             return;
@@ -28,7 +27,7 @@ internal static partial class ScreenShareServer
 
         // Camera frames get a capacity of 8 per interval. All other kinds share
         // MaxScreenFramesPerSecond.
-        var rateLimitCapacity = header.Kind == MediaKind.Camera ? 8 : MaxScreenFramesPerSecond;
+        var rateLimitCapacity = header.Kind == MediaKind.Camera ? MaxCameraFramesPerSecond : MaxScreenFramesPerSecond;
         // ScreenShareCamera frames count against the ScreenShare bucket, so a sharer's screen and
         // screen-camera frames together stay within one per-second budget.
         var limiterKind = header.Kind == MediaKind.ScreenShareCamera ? MediaKind.ScreenShare : header.Kind;
@@ -70,8 +69,8 @@ internal static partial class ScreenShareServer
                 if (header.Kind == MediaKind.Camera
                     && roomMediaState.Mode == RoomMediaMode.ScreenShare)
                 {
-                    // While a screen share runs, relayed camera frames carry the sharer's id.
-                    // Otherwise effectiveSharerId stays Guid.Empty.
+                    // While a screen share runs, camera frames are relayed to the sharer alone.
+                    // Otherwise effectiveSharerId stays Guid.Empty and the frame goes to the room.
                     effectiveSharerId = roomMediaState.ScreenSharerId;
                 }
 
@@ -262,9 +261,9 @@ internal static partial class ScreenShareServer
         // Broadcast viewers are not sent the broadcast state message.
         if (!session.IsBroadcastViewer && GetBroadcastActive(session.RoomId))
         {
-            var bsMsg = BuildBroadcastStateMessage(session.RoomId);
-            var bsBytes = Encoding.UTF8.GetBytes(bsMsg.JsonSerialize());
-            await gatewayRegistry.SendAsync(session, bsBytes, WebSocketMessageType.Text);
+            var broadcastStateMsg = BuildBroadcastStateMessage(session.RoomId);
+            var broadcastStateBytes = Encoding.UTF8.GetBytes(broadcastStateMsg.JsonSerialize());
+            await gatewayRegistry.SendAsync(session, broadcastStateBytes, WebSocketMessageType.Text);
         }
 
         if (GetRecordingActive(session.RoomId))
@@ -281,14 +280,14 @@ internal static partial class ScreenShareServer
 
         if (GetTranscriptionActive(session.RoomId))
         {
-            var txMsg = new FSCommunicationDTO
+            var transcriptionMsg = new FSCommunicationDTO
             {
                 Action = "TRANSCRIPTION_STARTED",
                 RoomId = session.RoomId,
                 ChatMessage = "Live subtitles are active in this room. Speech and chat messages are processed by an external service."
             };
-            var txBytes = Encoding.UTF8.GetBytes(txMsg.JsonSerialize());
-            await gatewayRegistry.SendAsync(session, txBytes, WebSocketMessageType.Text);
+            var transcriptionBytes = Encoding.UTF8.GetBytes(transcriptionMsg.JsonSerialize());
+            await gatewayRegistry.SendAsync(session, transcriptionBytes, WebSocketMessageType.Text);
         }
     }
 }

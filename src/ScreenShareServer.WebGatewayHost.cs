@@ -514,15 +514,15 @@ internal static partial class ScreenShareServer
             return; // The owner came back; the reconnected session cancelled this grace period.
         }
 
-        RoomMediaState current2;
+        RoomMediaState currentRoomInstance;
         lock (rooms)
         {
-            roomMediaStates.TryGetValue(roomId, out current2);
+            roomMediaStates.TryGetValue(roomId, out currentRoomInstance);
         }
 
         // The room was closed, or closed and recreated, during the grace period. This timer no
         // longer applies.
-        if (!ReferenceEquals(current2, pending.RoomInstance))
+        if (!ReferenceEquals(currentRoomInstance, pending.RoomInstance))
         {
             return; // The room instance that was open when the owner left no longer exists.
         }
@@ -584,7 +584,7 @@ internal static partial class ScreenShareServer
     static async Task ReceiveGatewayMessagesAsync(GatewayViewerSession session, CancellationToken stoppingToken)
     {
         WebSocket socket = session.Socket;
-        byte[] receiveBuffer = new byte[16384];
+        byte[] receiveBuffer = new byte[GatewayReceiveChunkBytes];
         using MemoryStream messageBuffer = new MemoryStream();
         while (socket.State == WebSocketState.Open)
         {
@@ -737,7 +737,7 @@ internal static partial class ScreenShareServer
         // IsBroadcastJoinable.
         roomBroadcastActive.TryRemove(roomId, out _);
         List<GatewayViewerSession> broadcastViewers = gatewayRegistry.SnapshotRoom(roomId).Where(viewer => viewer.IsBroadcastViewer).ToList();
-        byte[] payload = Encoding.UTF8.GetBytes(new FsCSDMO.FSCommunicationDTO { Action = AlreDexProtocol.Actions.BroadcastEnded, RoomId = roomId }.JsonSerialize());
+        byte[] payload = Encoding.UTF8.GetBytes(new FSCommunicationDTO { Action = AlreDexProtocol.Actions.BroadcastEnded, RoomId = roomId }.JsonSerialize());
         // Viewers are notified and disconnected in parallel. Each one gets BROADCAST_ENDED before
         // its own disconnect.
         await Task.WhenAll(broadcastViewers.Select(async viewer =>
