@@ -42,7 +42,7 @@ internal sealed class PcmUpsampler
             var fraction = _phaseFixed & 0xFFFFFFFFL;
             // The fraction is below 1, so the result lies between current and next and fits a
             // short.
-            var value = (short)(current + ((((long)(next - current)) * fraction) >> 32));
+            var value = (short)(current + (((next - current) * fraction) >> 32));
 
             output[written++] = (byte)(value & 0xFF);
             output[written++] = (byte)((value >> 8) & 0xFF);
