@@ -1,7 +1,5 @@
 using ValraLor;
 using FsRdpLicensing;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;

@@ -1,18 +1,10 @@
-using System;
-using System.Collections.Concurrent;
-using System.IO;
-using System.Linq;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using FsCSDMO;
-using FsRdpLicensing;
 using ValraLor;
 using Newtonsoft.Json;
 

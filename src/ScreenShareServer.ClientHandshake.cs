@@ -1,12 +1,8 @@
-using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Net.Security;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Threading.Channels;
-using FsRdpLicensing;
 using ValraLor;
 using Newtonsoft.Json;
 

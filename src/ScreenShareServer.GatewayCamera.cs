@@ -1,34 +1,6 @@
-using System;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Drawing.Imaging;
-using System.IO.Compression;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Reflection.Emit;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Threading.Channels;
-using System.Threading.Tasks;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
-using FsRdpLicensing;
 using ValraLor.WebGateway;
 using FsCSDMO;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Server.Kestrel.Core;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
-using Microsoft.Win32;
 
 static partial class ScreenShareServer
 {

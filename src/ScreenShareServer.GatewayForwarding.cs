@@ -1,14 +1,8 @@
 using System.Security.Cryptography;
-using System.Net.Sockets;
 using System.Text;
-using System.Collections.Concurrent;
 using ValraLor;
 using FsCSDMO;
-using FsRdpLicensing;
 using Newtonsoft.Json;
-using QRCoder;
-using System.Net.Security;
-using System.Runtime.InteropServices;
 
 internal static partial class ScreenShareServer
 {

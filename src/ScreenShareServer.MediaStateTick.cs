@@ -1,10 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Net.WebSockets;
 using System.Text;
-using System.Threading.Tasks;
-using System.Text.Json;
 using FsCSDMO;
 using ValraLor;
 

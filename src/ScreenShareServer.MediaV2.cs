@@ -1,8 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Net.WebSockets;
 using System.Text;
-using System.Threading.Tasks;
 using FsCSDMO;
 using ValraLor;
 using ValraLor.WebGateway;

@@ -1,29 +1,11 @@
-using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Http.Json;
-using System.Net.Security;
 using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading.Channels;
 using FsRdpLicensing;
 using ValraLor;
-using ValraLor.Transcription;
 using ValraLor.WebGateway;
 using FsCSDMO;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.AspNetCore.Server.Kestrel.Core;
-using Microsoft.AspNetCore.WebSockets;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.FileProviders;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
-using QRCoder;
-using System.Net.NetworkInformation;
 
 internal static partial class ScreenShareServer
 {

@@ -1,11 +1,4 @@
-using System.Collections.Concurrent;
-using System.Linq;
 using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Net.Security;
-using System.Security.Authentication;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using ValraLor;
 using FsRdpLicensing;

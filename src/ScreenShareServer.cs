@@ -1,37 +1,13 @@
-using System;
 using System.Buffers;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net.Security;
-using System.Net.Sockets;
 using System.Net.WebSockets;
-using System.Runtime.CompilerServices;
-using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Threading;
 using System.Threading.Channels;
-using System.Threading.Tasks;
-using System.Timers;
 using FsCSDMO;
 using FsRdpLicensing;
 using ValraLor;
 using ValraLor.Transcription;
 using ValraLor.WebGateway;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.FileProviders;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Hosting.WindowsServices;
-using Newtonsoft.Json;
-using QRCoder;
-
-using Timer = System.Timers.Timer;
 
 internal static partial class ScreenShareServer
 {

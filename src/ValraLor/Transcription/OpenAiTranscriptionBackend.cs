@@ -1,10 +1,6 @@
-using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
-using System.Buffers.Binary;
 using System.Net.Http.Headers;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ValraLor.Transcription;
