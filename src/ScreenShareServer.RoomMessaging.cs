@@ -498,19 +498,19 @@ private static async Task KickParticipantAsync(string roomId,
                             clientInfo.LeavesRoomOpen ? "room stays open" : null);
                     }
                     bool wasSharer = false;
-                    if (roomMediaStates.TryGetValue(roomId, out RoomMediaState? closedState))
+                    if (roomMediaStates.TryGetValue(roomId, out RoomMediaState? mediaState))
                     {
-                        wasSharer = closedState.ScreenSharerId == clientInfo.ClientId;
+                        wasSharer = mediaState.ScreenSharerId == clientInfo.ClientId;
                         // A departing sharer returns the room to camera mode. The revision
                         // increments so clients can order MEDIA_STATE updates.
                         if (wasSharer)
                         {
-                            closedState.Mode = RoomMediaMode.Cameras;
-                            closedState.ScreenSharerId = Guid.Empty;
-                            closedState.Revision++;
+                            mediaState.Mode = RoomMediaMode.Cameras;
+                            mediaState.ScreenSharerId = Guid.Empty;
+                            mediaState.Revision++;
                         }
-                        bool intentChanged = closedState.CameraIntent.Remove(clientInfo.ClientId);
-                        intentChanged |= closedState.CameraActive.Remove(clientInfo.ClientId);
+                        bool intentChanged = mediaState.CameraIntent.Remove(clientInfo.ClientId);
+                        intentChanged |= mediaState.CameraActive.Remove(clientInfo.ClientId);
                         mediaStateChanged = wasSharer || intentChanged;
                     }
                     // Remote control ends when the sharer leaves or when the controller itself
@@ -527,21 +527,21 @@ private static async Task KickParticipantAsync(string roomId,
 
                     // An owner who explicitly leaves with LeavesRoomOpen hands the room to
                     // LeaveRoomOpenLocked, and no closing timer starts.
-                    if (roomOwnerships.TryGetValue(roomId, out RoomOwnership? closedOwnership) &&
-                        closedOwnership.ActiveOwnerClientId == clientInfo.ClientId &&
+                    if (roomOwnerships.TryGetValue(roomId, out RoomOwnership? ownership) &&
+                        ownership.ActiveOwnerClientId == clientInfo.ClientId &&
                         clientInfo.ExplicitDisconnectRequested && clientInfo.LeavesRoomOpen)
                     {
-                        LeaveRoomOpenLocked(closedOwnership, clientInfo);
+                        LeaveRoomOpenLocked(ownership, clientInfo);
                     }
-                    else if (roomOwnerships.TryGetValue(roomId, out closedOwnership) &&
-                        closedOwnership.ActiveOwnerClientId == clientInfo.ClientId)
+                    else if (roomOwnerships.TryGetValue(roomId, out ownership) &&
+                        ownership.ActiveOwnerClientId == clientInfo.ClientId)
                     {
                         // Any other owner departure starts a fresh departure timer. The previous
                         // token is cancelled and disposed first, so only the newest
                         // CloseRoomAfterOwnerDepartureAsync can pass its ReferenceEquals check.
-                        closedOwnership.ActiveOwnerClientId = Guid.Empty;
+                        ownership.ActiveOwnerClientId = Guid.Empty;
                         CancellationTokenSource? oldDepartureCancellation =
-                            closedOwnership.ReconnectCancellation;
+                            ownership.ReconnectCancellation;
                         if (oldDepartureCancellation != null)
                         {
                             try { oldDepartureCancellation.Cancel(); }
@@ -550,9 +550,9 @@ private static async Task KickParticipantAsync(string roomId,
                         }
 
                         ownerDepartureCancellation = new CancellationTokenSource();
-                        closedOwnership.ReconnectCancellation =
+                        ownership.ReconnectCancellation =
                             ownerDepartureCancellation;
-                        ownershipToWatch = closedOwnership;
+                        ownershipToWatch = ownership;
                         // An explicit leave closes the room at once. A dropped connection waits
                         // SUPPORTER_RECONNECT_GRACE.
                         ownerDepartureDelay =
